@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.La.Interfaces.Profile;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Manager;
@@ -461,7 +460,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 {
                     // The new scan rotation is the stage angle added to itself; the proposed
                     // LayerRotation is not used. Example: a 30° stage angle gives 60°.
-                    rotation = new Angle(parameters.StageRotation.Degrees + parameters.StageRotation.Degrees, Angle.AngleUnit.Degree);
+                    rotation = new Angle(parameters.StageRotation.Degrees + parameters.StageRotation.Degrees, Angle.AngleUnit.Degrees);
                 }
                 else
                 {
@@ -497,8 +496,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
             // Z is left empty and the stage rotation is set to 0.
             Position compensatedCenter = new Position(
-                new Length(tempPoint.X, Length.LengthUnit.Micrometer),
-                new Length(tempPoint.Y, Length.LengthUnit.Micrometer),
+                new Length(tempPoint.X, Length.LengthUnit.Micrometers),
+                new Length(tempPoint.Y, Length.LengthUnit.Micrometers),
                 Length.Empty,
                 Angle.FromDegrees(0),
                 Angle.Empty,

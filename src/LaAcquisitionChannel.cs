@@ -46,7 +46,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             Cryo = cryo;
 
             // CanTLContrast stays false unless the feature is supported, which stops
-            // ContrastEnhancementMethod from being set to anything but Off.
+            // ContrastEnhancementMethod from being set to anything but None.
             if (laFeatureSupport.SupportsTLContrast)
             {
                 CanTLContrast = channel.CanTLContrast;
@@ -92,7 +92,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         /// <summary>
         /// Get or set the ContrastEnhancementMethod
         /// Note: the CanTLContrast property must be true for this channel in order to set this property
-        /// to something other than Off.
+        /// to something other than None.
         /// </summary>
         public ContrastEnhancementMethod ContrastEnhancementMethod
         {
@@ -106,7 +106,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 {
                     // The check only applies when the value changes, so setting the current value
                     // never throws.
-                    if (value != ContrastEnhancementMethod.Off && !CanTLContrast)
+                    if (value != ContrastEnhancementMethod.None && !CanTLContrast)
                     {
                         throw new NotSupportedException(string.Format("Channel '{0}' cannot use TLContrast", Name));
                     }

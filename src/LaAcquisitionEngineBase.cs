@@ -315,7 +315,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         /// </summary>
         protected LaAcquisitionChannel GetAcquisitionChannel(string name)
         {
-            foreach (var c in LaMicroscopeManager.AvailableAcquisitionChannels) if (c.Name.Equals(name)) return c;
+            foreach (var c in LaMicroscopeManager.AvailableAcquisitionChannels) if (c.Name.Equals(name)) return (LaAcquisitionChannel)c;
             throw new ArgumentException();
         }
 

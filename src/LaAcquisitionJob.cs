@@ -1,6 +1,5 @@
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Types;
-using Maps.Common.Utils.Rendario;
 using Maps.Plugins.Manager;
 using System.Runtime.Serialization;
 

@@ -158,7 +158,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 				{
 					// Layer is placed at the centre of the file's rectangle, e.g. X1=0, X2=200
 					// gives a centre X of 100, converted into application stage coordinates.
-					var stagePosition = LaMicroscopeManager.LaToMaps(new System.Windows.Point((dim.X1 + dim.X2) / 2, (dim.Y1 + dim.Y2) / 2));
+					var stagePosition = Rendario.Applications.Perseus.Plugin.LA.Manager.LaMicroscopeManager.LaToMaps(new System.Windows.Point((dim.X1 + dim.X2) / 2, (dim.Y1 + dim.Y2) / 2));
 
 					var createParams = new TileLayerCreationParameters(stagePosition, false)
 					{

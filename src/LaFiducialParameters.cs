@@ -85,7 +85,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         /// <param name="other">Another LA fiducial parameters object to copy from.</param>
         public void CopyFrom(LaFiducialParameters other)
         {
-            // Only values that are set on the source overwrite this object; null fields, Unknown
+            // Only values that are set on the source overwrite this object; null fields, None
             // focus option and an unspecified auto-focus leave the current values intact, and a
             // null source changes nothing.
             if (other != null)
@@ -113,7 +113,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                         this.AcquisitionParameters.AutoFocusStepSize = other.AcquisitionParameters.AutoFocusStepSize;
                     }
 
-                    if (other.AcquisitionParameters.FocusOption != LaFocusOption.Unknown)
+                    if (other.AcquisitionParameters.FocusOption != LaFocusOption.None)
                     {
                         this.AcquisitionParameters.FocusOption = other.AcquisitionParameters.FocusOption;
                     }

@@ -141,7 +141,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                         catch (Exception exception)
                         {
                             string msg = string.Format("Invalid specification '{0}' of parameter {1}.", parameterValue, parameterName);
-                            Log.Write(msg + " Error message: " + exception.Message, LogSeverity.error, "Holder definition", "LaHolderProvider");
+                            Log.Write(msg + " Error message: " + exception.Message, LogSeverity.Error, "Holder definition", "LaHolderProvider");
                             throw new Exception(msg, exception);
                         }
                     }

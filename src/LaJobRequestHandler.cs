@@ -3,9 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Rendario.Applications.Perseus.Base;
 using Rendario.Applications.Perseus.Base.Interfaces;
-using Rendario.Applications.Perseus.Common.ViewModels;
-using Rendario.Applications.Perseus.Plugin.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
+using Maps.Common.PerseusBase;
+using Maps.Plugins.Interfaces;
+using Maps.Plugins.Interfaces.Services;
 using Rendario.Logging;
 
 namespace Rendario.Applications.Perseus.Plugin.LA.Manager

@@ -14,6 +14,7 @@ using System.Drawing;
 using System.Threading;
 using Till.Browser.Connector;
 using till.shared.memory;
+using Length = Rendario.Applications.Perseus.Base.Types.Length;
 
 namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 {

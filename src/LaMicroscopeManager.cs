@@ -120,9 +120,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             NameValueSection section = myDllConfig.GetSection("cryoHolders") as NameValueSection;
             if (section != null)
             {
-                foreach (string key in section.Settings.AllKeys)
+                foreach (NameValueConfigurationElement setting in section.Settings)
                 {
-                    holders.Add(key, new Guid(section.Settings[key].Value));
+                    holders.Add(setting.Name, new Guid(setting.Value));
                 }
             }
 

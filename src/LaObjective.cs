@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Media;
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.La.Interfaces.Objective;
-using Rendario.Applications.Perseus.La.Interfaces.Profile;
 using Rendario.Types;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
@@ -10,6 +8,7 @@ using Maps.Plugins.Manager;
 using System.Collections.Generic;
 using System.Windows;
 using LogSeverity = Maps.Common.Utils.Logging.LogSeverity;
+using Length = Rendario.Applications.Perseus.Base.Types.Length;
 using Rendario.Applications.Perseus.Base.Types.Conversions;
 using Rendario.Applications.Perseus.La.Interfaces;
 

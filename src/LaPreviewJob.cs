@@ -2,6 +2,7 @@ using System;
 using Rendario.Applications.Perseus.Base;
 using Rendario.Applications.Perseus.Base.Interfaces;
 using Rendario.Applications.Perseus.Base.Types;
+using Maps.Common.PerseusBase;
 
 namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 {
@@ -46,5 +47,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         /// Has no default and stays 0 unless the creator sets it.
         /// </summary>
         public long DataSpaceNeeded { get; set; }
+
+        public bool IsScheduled { get; set; }
     }
 }

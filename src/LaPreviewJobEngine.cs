@@ -1,9 +1,11 @@
 using System;
 using System.Threading;
 using Rendario.Applications.Perseus.Base.Interfaces;
-using Rendario.Applications.Perseus.Common.Manager;
-using Rendario.Applications.Perseus.Plugin.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
+using Maps.Common.PerseusBase;
+using Maps.Common.Services.ServiceContainer;
+using Maps.Plugins.Interfaces.Services;
+using Maps.Plugins.Manager;
 
 namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 {

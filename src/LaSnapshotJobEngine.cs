@@ -2,11 +2,9 @@ using System;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Manager;
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.Plugin.LA.Interfaces.Services;
 using Maps.Common.PerseusBase;
 using Maps.Common.Services.ServiceContainer;
 using System.Threading;
-using EventArgs = Rendario.Applications.Perseus.Base.Types.EventArgs;
 
 namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Rendario.Applications.Perseus.Plugin.LA.Interfaces.Services;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Manager;
@@ -140,9 +139,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 
                 Task = LaMicroscopeManager.CreateTileAcquisitionTask(this, laAcquisitionParameters, JobTileLayer);
                 // store calculated values
-                if (laAcquisitionParameters.ZStackOption != LaZStackOptionEnum.OriginOnly)
+                if (laAcquisitionParameters.ZStackOption != ZStackOption.None)
                 {
-                    // Plane data is written to the layer only for focus stacks; origin-only jobs
+                    // Plane data is written to the layer only for focus stacks; jobs without a Z-stack
                     // always record a single plane.
                     JobTileLayer.Planes = (uint)laAcquisitionParameters.NumberOfPlanes;
                     JobTileLayer.FirstPlaneDistance = laAcquisitionParameters.FocusStart.ToBase();

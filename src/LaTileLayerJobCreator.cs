@@ -1,13 +1,10 @@
 using System.Windows.Media;
-using Rendario.Applications.Perseus.Plugin.LA.Manager.Conversions;
-using Rendario.Applications.Perseus.Plugin.LA.Interfaces.Conversions;
 using Rendario.Types;
 using Maps.Common.PerseusBase;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.Manager;
 using PointF=System.Drawing.PointF;
-using Point = Rendario.Applications.Perseus.Base.Types.Point;
 
     namespace Rendario.Applications.Perseus.Plugin.LA.Manager
     {

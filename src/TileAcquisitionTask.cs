@@ -14,6 +14,7 @@ using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
 
 using ErrorEventArgs = Rendario.Applications.Perseus.La.Interfaces.ErrorEventArgs;
+using Length = Rendario.Applications.Perseus.Base.Types.Length;
 
 namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 {
@@ -148,7 +149,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                     // grows upward in this coordinate system.
                     bottomRight = new Position(lastTile.Right.ToBase(), lastTile.Top.ToBase() - lastTile.Height.ToBase());
 
-                    if (parameters.FocusOption == LaFocusOption.FocusSetBefore)
+                    if (parameters.FocusOption == LaFocusOption.Fixed)
                     {
                         parameters.Focus = laMicroscopeManager.CurrentFocus.ToRendarioType();
                     }
@@ -245,7 +246,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
             System.Windows.Point topLeftUm = LaMicroscopeManager.MapsToLa(topLeft);
             System.Windows.Point bottomRightUm = LaMicroscopeManager.MapsToLa(bottomRight);
-            bool success = AcquireTilesViaLa(topLeftUm, bottomRightUm, columns, rows, overlapY, overlapX);
+            bool success = AcquireTilesViaLa(topLeftUm, bottomRightUm, columns, rows, overlapX, overlapY);
             return success;
         }
 

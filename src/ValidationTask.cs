@@ -85,7 +85,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
             // The result arrives asynchronously from the microscope, linked to this call by
             // taskGuid.
-            laMicroscopeManager.MicroscopeProxy.Validate5DTileSetTiming(p1.X, p1.Y, p2.X, p2.Y, hFileCount, vFileCount, vOverlap, hOverlap, taskGuid, zStackInfo, laAcquisitionStates, parameters.TimeFrames, parameters.TimeIntervalMS);
+            laMicroscopeManager.MicroscopeProxy.Validate5DTileSetTiming(p1.X, p1.Y, p2.X, p2.Y, hFileCount, vFileCount, hOverlap, vOverlap, taskGuid, zStackInfo, laAcquisitionStates, parameters.TimeFrames, parameters.TimeIntervalMS);
         }
 
         private void Cleanup()
