@@ -1,7 +1,6 @@
 // The example host program: creates the host with the plug-in and runs the one job named on the command line.
 using System;
 using System.Linq;
-using Maps.Plugins.Interfaces;
 using Rendario.Applications.Perseus.Plugin.LA.Manager;
 
 namespace LaExample
@@ -37,47 +36,22 @@ namespace LaExample
         {
             switch (job)
             {
-                case "status": Status(); break;
-                case "holders": ListHolders(); break;
-                case "tiles": Tiles(Arg(args, 0, 2), Arg(args, 1, 2)); break;
+                case "status": Status(args); break;
+                case "buttons": Buttons(args); break;
+                case "move": Move(args); break;
+                case "focus": Focus(args); break;
+                case "autofocus": Autofocus(args); break;
+                case "objective": Objective(args); break;
+                case "channel": Channel(args); break;
+                case "live": Live(args); break;
+                case "snapshot": Snapshot(args); break;
+                case "preview": Preview(args); break;
+                case "navcam": NavCam(args); break;
+                case "tiles": Tiles(args); break;
+                case "experiment": Experiment(args); break;
+                case "holders": Holders(args); break;
+                case "import": Import(args); break;
                 default: throw new ArgumentException("Unknown job '" + job + "'.");
-            }
-        }
-
-        private static int Arg(string[] args, int index, int defaultValue)
-        {
-            return args.Length > index ? int.Parse(args[index]) : defaultValue;
-        }
-
-        private static void Status()
-        {
-            Console.WriteLine($"Connection: {Manager.ConnectionState}, simulation: {LaMicroscopeManager.IsSimulation}");
-            Console.WriteLine($"Microscope: {Manager.MicroscopeModel} {Manager.MicroscopeVersion}");
-            Console.WriteLine($"Stage: {Manager.CurrentStagePosition.X}, {Manager.CurrentStagePosition.Y}; focus {Manager.CurrentFocus}, limits {Manager.FocusLimits.Min} to {Manager.FocusLimits.Max}");
-            Console.WriteLine($"Focus step limits: {Manager.FocusStepSizeLimits.Min} to {Manager.FocusStepSizeLimits.Max}");
-        }
-
-        private static void ListHolders()
-        {
-            foreach (var holder in host.Plugin.HolderProvider.GetHolderDefinitions())
-            {
-                Console.WriteLine($"{holder.Name} {holder.HolderGuid}");
-            }
-        }
-
-        // A columns x rows tile layer of this plug-in, asked to be acquired: the request handler queues its job, and the
-        // job director runs it on the tile acquisition engine once that engine can start.
-        private static void Tiles(int columns, int rows)
-        {
-            var layer = host.Layers.CreateNewTileLayer(new TileLayerCreationParameters(Manager.CurrentStagePosition, false)
-            {
-                Name = "Tiles", Columns = (uint)columns, Rows = (uint)rows, TileHfw = Manager.Hfw, TileLayerManager = host.Plugin.TileLayerManager
-            });
-            host.Requests.RequestAcquisition(layer.Guid);
-            Console.WriteLine($"Queued: {string.Join(", ", host.Director.QueuedJobs.Select(j => j.GetType().Name))}; tile engine can start: {host.Plugin.TileAcquisitionEngine.CanStart}");
-            foreach (var image in host.Images.Images)
-            {
-                Console.WriteLine(image);
             }
         }
     }
