@@ -1,28 +1,91 @@
 // The example's jobs: live, snapshot, preview, navcam.
 using System;
+using System.Globalization;
+using System.Threading;
+using Maps.Common.PerseusBase;
+using Maps.Plugins.Manager;
+using Rendario.Applications.Perseus.Base.Types;
+using Rendario.Applications.Perseus.Plugin.LA.Manager;
 
 namespace LaExample
 {
     public static partial class Program
     {
+        // live [seconds]: starts the live imaging source, counts its frames, then stops the stream and waits for it.
         private static void Live(string[] args)
         {
-            throw new NotImplementedException();
+            double seconds = args.Length > 0 ? double.Parse(args[0], CultureInfo.InvariantCulture) : 2;
+            LaLiveImagingSource source = host.Plugin.LiveImagingSource;
+            int frames = 0;
+            System.Drawing.Size size = default;
+            source.IsRunningChanged += (o, e) => Console.WriteLine("Live stream running: " + e.Data);
+            source.NewFrameAvailable += (o, e) =>
+            {
+                size = e.PixelSize;
+                Interlocked.Increment(ref frames);
+            };
+            source.Start();
+            Thread.Sleep(TimeSpan.FromSeconds(seconds));
+            Manager.StopLiveStreamAndWait();
+            Console.WriteLine($"{frames} frames of {size.Width} x {size.Height} pixels in {seconds} s; running: {source.IsRunning}");
         }
 
+        // snapshot [x_um y_um]
         private static void Snapshot(string[] args)
         {
-            throw new NotImplementedException();
+            RunImageJob(new LaSnapshotJob { StagePosition = ReadPosition(args), AcquisitionParameters = new LaAcquisitionParameters() },
+                host.Plugin.SnapshotJobEngine);
         }
 
+        // preview [x_um y_um]
         private static void Preview(string[] args)
         {
-            throw new NotImplementedException();
+            RunImageJob(new LaPreviewJob { StagePosition = ReadPosition(args), AcquisitionParameters = new LaAcquisitionParameters() },
+                host.Plugin.PreviewJobEngine);
         }
 
         private static void NavCam(string[] args)
         {
-            throw new NotImplementedException();
+            Console.WriteLine("NavCam available: " + host.Plugin.NavCamAcquisition.IsAvailable);
+            RunImageJob(new ChamberOverviewJob(), host.Plugin.ChamberOverviewJobEngine);
+        }
+
+        private static Position? ReadPosition(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                return null;
+            }
+            return new Position(Length.FromMicrometers(double.Parse(args[0], CultureInfo.InvariantCulture)),
+                Length.FromMicrometers(double.Parse(args[1], CultureInfo.InvariantCulture)));
+        }
+
+        // Queues the job on the director and lets the engine run it; waits at most 40 s, then prints the images the
+        // project got, or throws the engine's error.
+        private static void RunImageJob(IJob job, JobEngineBase engine)
+        {
+            Exception error = null;
+            engine.Error += (o, e) => error = e.Exception;
+            host.Director.QueueJob(job);
+            host.Director.TryStart();
+            if (host.Director.State == JobState.Idle && host.Director.QueuedJobs.Contains(job))
+            {
+                Console.WriteLine("Not started: no engine serves the job now; it stays queued.");
+                return;
+            }
+            for (int i = 0; i < 400 && host.Director.QueuedJobs.Contains(job); i++)
+            {
+                Thread.Sleep(100);
+            }
+            foreach (var image in host.Images.Images)
+            {
+                Console.WriteLine(image);
+            }
+            if (error != null)
+            {
+                throw error;
+            }
+            Console.WriteLine(host.Director.QueuedJobs.Contains(job) ? "Still running after 40 s." : "Done: " + engine.CurrentActivityDescription);
         }
     }
 }

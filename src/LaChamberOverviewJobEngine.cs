@@ -36,8 +36,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         {
             // Cleared before the request so success from an earlier run is not counted.
             jobCompleted = false;
-            // Subscribed again on every run and never unsubscribed, so after n runs each
-            // completion calls this handler n times.
+            // Unsubscribed first, so that a completion calls this handler once however many runs
+            // there were.
+            navCamAcquisition.NavCamAcquisitionComplete -= NavCamAcquisitionOnNavCamAcquisitionComplete;
             navCamAcquisition.NavCamAcquisitionComplete += NavCamAcquisitionOnNavCamAcquisitionComplete;
 
             CurrentActivityDescription = "Acquiring Nav Cam Image";

@@ -127,8 +127,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 			}
 			catch (Exception ex)
 			{
-				// The timer is not stopped here, so it can still elapse and report a second,
-				// timeout error.
+				this.timeoutTimer.Stop();
 				LaMicroscopeManager.MicroscopeProxy.ExperimentDefined -= this.MicroscopeProxy_ExperimentDefined;
 				Log.WriteException(string.Format("Exception starting experiment: {0}", experimentName), "InternalError", "LaExperimentAcquisitionEngine", ex);
 				this.OnError(ex);
@@ -181,8 +180,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 						imgLayer.SetPlaneInfo(i, "Plane " + (i + 1), Length.Empty);
 					}
 					imgLayer.ClearChannels();
-					// One intensity maximum is registered per channel count; the definitions are
-					// not added to the layer, whose channels were cleared above.
+					// One channel per channel count, each with its intensity maximum registered.
 					for (int i = 0; i < dim.CCount; i++)
 					{
 						ChannelDefinition channelDef = new ChannelDefinition()
@@ -190,6 +188,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 							UserMaxPixelIntensity = (ushort)dim.MaxIntensity
 						};
 						this.histogramService.SetMaxPixelIntensity(channelDef.Guid, (ushort)dim.MaxIntensity);
+						imgLayer.AddChannel(channelDef);
 					}
 
 					// Tile pixel size is image size over pixel size, truncated; e.g. 665.6 um /

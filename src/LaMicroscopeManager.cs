@@ -463,6 +463,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         private void microscope_PredefinedExperimentsChanged(object sender, EventArgs e)
         {
+            PopulatePredefinedExperiments();
             OnPredefinedExperimentsChanged();
         }
 
@@ -2221,6 +2222,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 }
 
                 microscope.SetShadingCorrectionSaveChoice(choice);
+                currentShadingCorrection = choice;
             }
             catch (Exception ex)
             {

@@ -36,7 +36,7 @@ namespace Maps.Common.Utils.Logging
 
         public static void WriteException(string message, string category, string source, Exception exception)
         {
-            Write(message + " " + exception, LogSeverity.Error, category, source);
+            Write(message + " " + exception.GetBaseException().Message, LogSeverity.Error, category, source);
         }
     }
 }
@@ -57,7 +57,7 @@ namespace Rendario.Logging
 
         public static void WriteException(string message, string category, string source, Exception exception)
         {
-            Console.WriteLine("{0:HH:mm:ss.fff} Error [{1}] {2}: {3} {4}", DateTime.Now, category, source, message, exception);
+            Console.WriteLine("{0:HH:mm:ss.fff} Error [{1}] {2}: {3} {4}", DateTime.Now, category, source, message, exception.GetBaseException().Message);
         }
     }
 }

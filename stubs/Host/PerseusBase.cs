@@ -24,6 +24,8 @@ namespace Maps.Common.PerseusBase
         // False while the engine can't take a job, e.g. with the microscope disconnected.
         bool CanStart { get; }
 
+        event EventHandler CanStartChanged;
+
         void Start(IJob job);
 
         JobState State { get; }

@@ -27,9 +27,17 @@ namespace HostStandIns
             get { lock (sync) return queue.ToList(); }
         }
 
+        // An engine that becomes able to start (e.g. the microscope connected) gets a try at the queue.
         public void AddEngine(IJobEngine engine)
         {
             lock (sync) engines.Add(engine);
+            engine.CanStartChanged += (o, e) =>
+            {
+                if (engine.CanStart)
+                {
+                    ThreadPool.QueueUserWorkItem(_ => TryStart());
+                }
+            };
         }
 
         // A queued job that the manager serves is first joined to its runtime parts by InitializeJob.

@@ -74,11 +74,6 @@ namespace HostStandIns
     {
         private readonly Dictionary<Guid, ushort> maxPixelIntensities = new Dictionary<Guid, ushort>();
 
-        public IDictionary<Guid, ushort> MaxPixelIntensities
-        {
-            get { lock (maxPixelIntensities) return new Dictionary<Guid, ushort>(maxPixelIntensities); }
-        }
-
         public void SetMaxPixelIntensity(Guid channelGuid, ushort maxPixelIntensity)
         {
             lock (maxPixelIntensities) maxPixelIntensities[channelGuid] = maxPixelIntensity;
