@@ -69,7 +69,10 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
                     // Each call covers one tile as a 1x1 grid, so the indexes LA reports are
                     // local; OnTileAcquired replaces them with the tile's real row and column.
-                    AcquireTilesViaLa(laTopLeft, laBottomRight, 1, 1, horizontalOverlap, verticalOverlap);
+                    if (!AcquireTilesViaLa(laTopLeft, laBottomRight, 1, 1, horizontalOverlap, verticalOverlap))
+                    {
+                        return false;
+                    }
                 }
 			}
 			catch (Exception e)

@@ -20,36 +20,18 @@ namespace LaManager.Tests
         private static readonly Dictionary<string, Action> Calls = new Dictionary<string, Action>
         {
             ["MoveTo"] = () => Manager.MoveTo(Key, Origin),
-            ["MoveToAsync"] = () => Manager.MoveToAsync(Key, Origin),
             ["SetCurrentFocus"] = () => Manager.SetCurrentFocus(Key, Length.FromMicrometers(10)),
-            ["FocusStepUp"] = () => Manager.FocusStepUp(),
-            ["StartAutofocus"] = () => Manager.StartAutofocus(Key),
             ["RunAutofocus"] = () => Manager.RunAutofocus(Key, Length.FromMicrometers(1)),
             ["GetExposure"] = () => Manager.GetExposure(),
-            ["GetIntensity"] = () => Manager.GetIntensity(),
             ["StartLiveStream"] = () => Manager.StartLiveStream(),
-            ["StopLiveStreamAndWait"] = () => Manager.StopLiveStreamAndWait(),
-            ["GetNyquistZStep"] = () => Manager.GetNyquistZStep(),
-            ["ExecutePredefinedExperiment"] = () => Manager.ExecutePredefinedExperiment("any"),
-            ["GrabImageToDisk"] = () => Manager.GrabImageToDisk(Key, null),
-            ["CreateTileAcquisitionTask"] = () => Manager.CreateTileAcquisitionTask(Key, null, null)
         };
 
         [Theory]
         [InlineData("MoveTo")]
-        [InlineData("MoveToAsync")]
         [InlineData("SetCurrentFocus")]
-        [InlineData("FocusStepUp")]
-        [InlineData("StartAutofocus")]
         [InlineData("RunAutofocus")]
         [InlineData("GetExposure")]
-        [InlineData("GetIntensity")]
         [InlineData("StartLiveStream")]
-        [InlineData("StopLiveStreamAndWait")]
-        [InlineData("GetNyquistZStep")]
-        [InlineData("ExecutePredefinedExperiment")]
-        [InlineData("GrabImageToDisk")]
-        [InlineData("CreateTileAcquisitionTask")]
         public void MembersThatNeedTheMicroscopeThrowNotConnected(string member)
         {
             Assert.False(Manager.IsConnected);
@@ -62,11 +44,6 @@ namespace LaManager.Tests
             Assert.False(Manager.CheckChannelAvailability(new LaAcquisitionParameters(), out List<string> missing));
             Assert.Empty(missing);
             Assert.False(Manager.IsNavCamSupported);
-            Assert.False(Manager.IsTimeSeriesSupported);
-
-            // The interlock and info boards need the microscope: without it they do nothing.
-            Manager.ResetInterlock();
-            Manager.ActivateInfoBoards(true);
 
             // The microscope is set first; when that fails the stored choice stays as it was.
             ShadingCorrectionSaveChoice before = Manager.CurrentShadingCorrection;

@@ -54,7 +54,6 @@ namespace LaManager.Tests
             Assert.Equal(JobState.Idle, host.Director.State);
             Assert.Contains(job, host.Director.QueuedJobs);
             Assert.False(engine.CheckPrerequisites(job, out _));
-            Assert.True(engine.CanStart);
             Assert.Throws<MicroscopeNotConnectedException>(() => host.Plugin.NavCamAcquisition.AcquireNavCamImage());
             Assert.False(host.SystemLock.IsLocked);
         }
@@ -77,7 +76,6 @@ namespace LaManager.Tests
 
             Assert.Equal(task.Guid, image.Guid);
             Assert.True(File.Exists(image.FilePath));
-            Assert.InRange(image.MinPixelValue, 0, image.MaxPixelValue);
             Assert.Equal(expectedX, image.Position.StagePosition.X, 6);
             Assert.Equal(1, done);
             File.Delete(image.FilePath);

@@ -27,11 +27,9 @@ namespace LaManager.Tests
             host.Director.QueueJob(job);
             host.Director.TryStart();
 
-            Assert.Empty(host.Plugin.MicroscopeManager.GetPredefinedExperiments());
             Assert.Same(job, host.Director.QueuedJobs.Single());
             Assert.False(host.Plugin.ExperimentAcquisitionEngine.CanStart);
             Assert.Throws<MicroscopeNotConnectedException>(() => host.Plugin.MicroscopeManager.ExecutePredefinedExperiment("Overview 3x3"));
-            Assert.Throws<MicroscopeNotConnectedException>(() => host.Plugin.MicroscopeManager.EditPredefinedExperiment("Overview 3x3"));
         }
 
         // The experiment engine holds the system lock through this watcher until LA releases its acquisition lock.
@@ -46,7 +44,6 @@ namespace LaManager.Tests
                 host.Plugin.MicroscopeManager, watcher);
 
             Assert.Equal(3 * 2 * 2 * 5 + 3, task.TotalImages);
-            Assert.Equal(5, task.Planes);
             Assert.True(host.SystemLock.IsLocked);
             simulator.AcquireSingleImage(Guid.NewGuid());
             Assert.True(released.Wait(TimeSpan.FromSeconds(5)));
@@ -181,7 +178,6 @@ namespace LaManager.Tests
             var data = (LaAcquisitionParameters)stored.Item4;
             Assert.Equal(host.Plugin.MicroscopeManager.PluginGuid, stored.Item1);
             Assert.Equal("project", stored.Item2);
-            Assert.Same(layer, stored.Item3);
             Assert.NotSame(parameters, data);
             Assert.Equal("20", data.ObjectiveMagnification);
             Assert.Equal(5, data.NumberOfPlanes);

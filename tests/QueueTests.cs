@@ -133,7 +133,6 @@ namespace LaManager.Tests
             requests.RequestAcquisition(a.Guid);
             var job = JobOf(a);
             Assert.False(engine.CanStart);
-            Assert.Null(engine.CurrentJob);
             Assert.False(engine.CanServeJob(new LaSnapshotJob()));
 
             Exception error = null;

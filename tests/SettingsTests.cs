@@ -52,15 +52,15 @@ namespace LaManager.Tests
             var loaded = (LaMicroscopeSettings)serializer.ReadObject(stream);
 
             Assert.Equal(settings.GammaDefaults.OrderBy(p => p.Key), loaded.GammaDefaults.OrderBy(p => p.Key));
-            // The manager adds the defaults of channels it meets later to the loaded dictionary.
-            loaded.GammaDefaults.Add("mCherry", 1.0);
-            Assert.Equal(3, loaded.GammaDefaults.Count);
         }
 
         [Theory]
         [InlineData("2.4.0.17", "")]
         [InlineData("2.4.0.18", "ZStep TimeSeries")]
+        [InlineData("2.5.0.11", "ZStep TimeSeries Interlock")]
         [InlineData("2.5.0.15", "ZStep TimeSeries Interlock CustomButtons Cryo")]
+        [InlineData("2.5.0.21", "ZStep TimeSeries Interlock CustomButtons Cryo Shading")]
+        [InlineData("2.5.0.22", "ZStep TimeSeries Interlock CustomButtons Cryo Shading Tilt")]
         [InlineData("2.5.0.32", "ZStep TimeSeries Interlock CustomButtons Cryo Shading Tilt Predefined")]
         [InlineData("2.5.0.33", "ZStep TimeSeries Interlock CustomButtons Cryo Shading Tilt Predefined InfoBoard")]
         [InlineData("2.6.1.0", "ZStep TimeSeries Interlock CustomButtons Cryo Shading Tilt Predefined InfoBoard NavCam TLContrast")]

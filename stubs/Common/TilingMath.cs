@@ -3,10 +3,8 @@ using Rendario.Types;
 
 namespace Maps.Common.TilingMath
 {
-    /// <summary>
-    /// A grid of equal tiles centred on the origin. Neighbouring tiles overlap by the given
-    /// fraction of the tile size. Row 0 is the top row, and Y grows upward.
-    /// </summary>
+    // A grid of equal tiles centred on the origin. Neighbouring tiles overlap by the given
+    // fraction of the tile size. Row 0 is the top row, and Y grows upward.
     public class StagePositioning
     {
         private readonly PointLength origin;
@@ -47,9 +45,7 @@ namespace Maps.Common.TilingMath
         }
     }
 
-    /// <summary>
-    /// Only the "no point" value is used.
-    /// </summary>
+    // Only the "no point" value is used.
     public struct PointD
     {
         public static PointD NULL => default(PointD);

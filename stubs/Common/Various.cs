@@ -5,10 +5,8 @@ namespace Maps.Common.Various
 {
     public static class ColorUtilities
     {
-        /// <summary>
-        /// Black on a light background, white on a dark one, by perceived brightness (Rec. 601
-        /// weights).
-        /// </summary>
+        // Black on a light background, white on a dark one, by perceived brightness (Rec. 601
+        // weights).
         public static Color DetermineTextColor(Color background)
         {
             double brightness = 0.299 * background.R + 0.587 * background.G + 0.114 * background.B;

@@ -374,7 +374,7 @@ namespace Rendario.Applications.Perseus.La.Client
                 var area = new Rect(stageRange);
                 int width = (int)(area.Width / NavCamPixelUm), height = (int)(area.Height / NavCamPixelUm);
                 ushort[] pixels = Render(new Point(area.Width / 2, area.Height / 2), NavCamPixelUm, width, height, 2000, 30000, 1);
-                Raise(NavCamOverviewAcquired, new NavCamOverviewAcquiredEventArgs(area, Write(width, height, pixels)));
+                Raise(NavCamOverviewAcquired, new NavCamOverviewAcquiredEventArgs(area, Write(width, height, pixels, NavCamPixelUm)));
             });
         }
 
@@ -623,7 +623,7 @@ namespace Rendario.Applications.Perseus.La.Client
             ChannelSetup channel = Find(protocol.Channel.ChannelName);
             Thread.Sleep(TimeSpan.FromMilliseconds(protocol.ExposureTimeMs + ReadoutMs));
             ushort[] pixels = Image(channel, protocol.ExposureTimeMs, protocol.IntensityPercent);
-            Raise(ImageAcquired, new ImageAcquiredEventArgs(guid, Write(Pixels, Pixels, pixels), pixels.Min(), pixels.Max(), channel.Descr,
+            Raise(ImageAcquired, new ImageAcquiredEventArgs(guid, Write(Pixels, Pixels, pixels, PixelUm), pixels.Min(), pixels.Max(), channel.Descr,
                 indexes, new ImagePosition(stage)));
         }
 
@@ -657,10 +657,10 @@ namespace Rendario.Applications.Perseus.La.Client
             return pixels;
         }
 
-        private string Write(int width, int height, ushort[] pixels)
+        private string Write(int width, int height, ushort[] pixels, double pixelUm)
         {
             string path = Path.Combine(folder, Guid.NewGuid().ToString("N") + ".tif");
-            Tiff16.Write(path, width, height, pixels);
+            Tiff16.Write(path, width, height, pixels, pixelUm);
             return path;
         }
 

@@ -3,9 +3,7 @@ using System;
 
 namespace Rendario.Applications.Perseus.Base.Types
 {
-    /// <summary>
-    /// Held in degrees, the unit every caller reads. Empty is NaN: "no value".
-    /// </summary>
+    // Held in degrees, the unit every caller reads. Empty is NaN: "no value".
     public struct Angle
     {
         public enum AngleUnit

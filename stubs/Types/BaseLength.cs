@@ -3,10 +3,8 @@ using System.Runtime.Serialization;
 
 namespace Rendario.Applications.Perseus.Base.Types
 {
-    /// <summary>
-    /// Held in micrometres, the unit of the microscope and of nearly every caller, so that
-    /// FromMicrometers/Micrometers round-trips are exact. Empty is NaN: "no value".
-    /// </summary>
+    // Held in micrometres, the unit of the microscope and of nearly every caller, so that
+    // FromMicrometers/Micrometers round-trips are exact. Empty is NaN: "no value".
     [DataContract]
     public struct Length
     {

@@ -15,9 +15,7 @@ namespace Rendario.Applications.Perseus.Base.Types.Conversions
             return new Rendario.Types.Length(value.Micrometers, LinearUnit.Micrometers);
         }
 
-        /// <summary>
-        /// From a fraction (0.25) to a percentage (25 %).
-        /// </summary>
+        // From a fraction (0.25) to a percentage (25 %).
         public static Percentage ToRendarioPercentage(this double value)
         {
             return new Percentage(value * 100);

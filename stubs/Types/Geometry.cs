@@ -35,9 +35,7 @@ namespace Rendario.Types
         public Length Y { get; }
     }
 
-    /// <summary>
-    /// Y grows upward, so Top is the larger Y of the rectangle.
-    /// </summary>
+    // Y grows upward, so Top is the larger Y of the rectangle.
     public class RectangleLength
     {
         public RectangleLength(Length left, Length top, Length width, Length height)

@@ -4,9 +4,7 @@ using System.Runtime.Serialization;
 
 namespace Rendario.Types
 {
-    /// <summary>
-    /// Made and read (RawValue) in percent, e.g. 50 for half; ToDouble gives the fraction 0.5.
-    /// </summary>
+    // Made and read (RawValue) in percent, e.g. 50 for half; ToDouble gives the fraction 0.5.
     [DataContract]
     public class Percentage
     {
@@ -18,9 +16,7 @@ namespace Rendario.Types
             percent = value;
         }
 
-        /// <summary>
-        /// Reads "50", "50%" or "50 %" (invariant culture).
-        /// </summary>
+        // Reads "50", "50%" or "50 %" (invariant culture).
         public Percentage(string text)
             : this(double.Parse(text.Trim().TrimEnd('%'), NumberStyles.Float, CultureInfo.InvariantCulture))
         {

@@ -3,10 +3,8 @@ using System.Runtime.Serialization;
 
 namespace Rendario.Applications.Perseus.Base.Types
 {
-    /// <summary>
-    /// The plug-in reads only X and Y; z and the angles are taken for the host's constructor
-    /// shape and not kept.
-    /// </summary>
+    // The plug-in reads only X and Y; z and the angles are taken for the host's constructor
+    // shape and not kept.
     [DataContract]
     public struct Position
     {

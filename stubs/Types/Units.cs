@@ -21,10 +21,8 @@ namespace Rendario.Types
         MicroSeconds
     }
 
-    /// <summary>
-    /// A value kept in the unit it was given in; other units are converted through the base unit
-    /// (metre, second).
-    /// </summary>
+    // A value kept in the unit it was given in; other units are converted through the base unit
+    // (metre, second).
     [DataContract]
     public abstract class UnitBase<TUnit, TValue> where TUnit : struct
     {
@@ -66,10 +64,8 @@ namespace Rendario.Types
 
         protected double BaseValue => value / Entry(unit).PerBase;
 
-        /// <summary>
-        /// Reads a number (invariant culture) and a unit symbol, with or without a space between
-        /// them, in any letter case: "1 um", "0.5 mm", "500µm", "2 nm", "100 ms".
-        /// </summary>
+        // Reads a number (invariant culture) and a unit symbol, with or without a space between
+        // them, in any letter case: "1 um", "0.5 mm", "500µm", "2 nm", "100 ms".
         public static bool ParseForValueAndUnit(string text, out double value, out TUnit unit)
         {
             value = 0;
@@ -96,9 +92,7 @@ namespace Rendario.Types
             return EqualityComparer<TUnit>.Default.Equals(unit, this.unit) ? value : BaseValue * Entry(unit).PerBase;
         }
 
-        /// <summary>
-        /// The value in its own unit, with that unit's symbol: "500.00 µm".
-        /// </summary>
+        // The value in its own unit, with that unit's symbol: "500.00 µm".
         public string ToString(string format)
         {
             return value.ToString(format) + " " + Entry(unit).Symbol;
