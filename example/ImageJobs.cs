@@ -1,6 +1,5 @@
 // The example's jobs: live, snapshot, preview, navcam.
 using System;
-using System.Globalization;
 using System.Threading;
 using Maps.Common.PerseusBase;
 using Maps.Plugins.Manager;
@@ -14,7 +13,7 @@ namespace LaExample
         // live [seconds]: starts the live imaging source, counts its frames, then stops the stream and waits for it.
         private static void Live(string[] args)
         {
-            double seconds = args.Length > 0 ? double.Parse(args[0], CultureInfo.InvariantCulture) : 2;
+            double seconds = args.Length > 0 ? Number(args[0]) : 2;
             LaLiveImagingSource source = host.Plugin.LiveImagingSource;
             int frames = 0;
             System.Drawing.Size size = default;
@@ -56,8 +55,7 @@ namespace LaExample
             {
                 return null;
             }
-            return new Position(Length.FromMicrometers(double.Parse(args[0], CultureInfo.InvariantCulture)),
-                Length.FromMicrometers(double.Parse(args[1], CultureInfo.InvariantCulture)));
+            return new Position(Length.FromMicrometers(Number(args[0])), Length.FromMicrometers(Number(args[1])));
         }
 
         // Queues the job on the director and lets the engine run it; waits at most 40 s, then prints the images the
@@ -68,15 +66,12 @@ namespace LaExample
             engine.Error += (o, e) => error = e.Exception;
             host.Director.QueueJob(job);
             host.Director.TryStart();
-            if (host.Director.State == JobState.Idle && host.Director.QueuedJobs.Contains(job))
+            if (!Started(job))
             {
                 Console.WriteLine("Not started: no engine serves the job now; it stays queued.");
                 return;
             }
-            for (int i = 0; i < 400 && host.Director.QueuedJobs.Contains(job); i++)
-            {
-                Thread.Sleep(100);
-            }
+            bool ended = WaitForJob(job, TimeSpan.FromSeconds(40));
             foreach (var image in host.Images.Images)
             {
                 Console.WriteLine(image);
@@ -85,7 +80,7 @@ namespace LaExample
             {
                 throw error;
             }
-            Console.WriteLine(host.Director.QueuedJobs.Contains(job) ? "Still running after 40 s." : "Done: " + engine.CurrentActivityDescription);
+            Console.WriteLine(ended ? "Done: " + engine.CurrentActivityDescription : "Still running after 40 s.");
         }
     }
 }

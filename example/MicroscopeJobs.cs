@@ -1,6 +1,5 @@
 // The example's jobs: move, focus, autofocus, objective, channel.
 using System;
-using System.Globalization;
 using System.Linq;
 using System.Threading;
 using Rendario.Applications.Perseus.Base.Types;
@@ -95,11 +94,6 @@ namespace LaExample
             Console.WriteLine($"Channel {Manager.CurrentAcquisitionChannel.Name} ({Manager.CurrentAcquisitionMode}, cryo mode {Manager.CurrentCryoMode}): "
                 + $"exposure {Manager.GetExposure().GetValue(TimeUnit.MilliSeconds)} ms, intensity {Manager.GetIntensity().RawValue} %, "
                 + $"gamma {channel.Gamma}, camera max {Manager.CameraMaxIntensity}, background correction {(correctable ? "yes" : "no")}");
-        }
-
-        private static double Number(string text)
-        {
-            return double.Parse(text, CultureInfo.InvariantCulture);
         }
     }
 }

@@ -1,6 +1,9 @@
 // The example host program: creates the host with the plug-in and runs the one job named on the command line.
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
+using Maps.Common.PerseusBase;
 using Rendario.Applications.Perseus.Plugin.LA.Manager;
 
 namespace LaExample
@@ -29,6 +32,23 @@ namespace LaExample
                 Console.WriteLine("Error: " + exception.Message);
                 return 1;
             }
+        }
+
+        private static double Number(string text)
+        {
+            return double.Parse(text, CultureInfo.InvariantCulture);
+        }
+
+        // After TryStart: whether the director started the job (one it could not start stays queued while it is idle).
+        private static bool Started(IJob job)
+        {
+            return host.Director.State != JobState.Idle || !host.Director.QueuedJobs.Contains(job);
+        }
+
+        // Waits, at most the limit, until the job's engine has ended it and the director has taken it off the queue.
+        private static bool WaitForJob(IJob job, TimeSpan limit)
+        {
+            return SpinWait.SpinUntil(() => !host.Director.QueuedJobs.Contains(job), limit);
         }
 
         // Each job is its own method, so that a job whose types need WPF fails alone.

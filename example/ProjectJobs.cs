@@ -1,11 +1,8 @@
 // The example's jobs: experiment, holders, import.
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using HostStandIns;
-using Maps.Common.PerseusBase;
 using Maps.Plugins.Manager;
 using Rendario.Applications.Perseus.Plugin.LA.Manager;
 using Rendario.Types;
@@ -31,11 +28,9 @@ namespace LaExample
             host.Director.TryStart();
             Console.WriteLine($"Queued '{job.DisplayName}'; experiment engine can start: {engine.CanStart}, state: {engine.State}");
 
-            // Bounded wait while the job runs.
-            var watch = Stopwatch.StartNew();
-            while ((host.Director.State != JobState.Idle || engine.State != JobState.Inactive) && watch.Elapsed < TimeSpan.FromSeconds(60))
+            if (Started(job))
             {
-                Thread.Sleep(100);
+                WaitForJob(job, TimeSpan.FromSeconds(60));
             }
             Console.WriteLine($"Job: {job.JobState}, jobs left: {host.Director.QueuedJobs.Count}, engine: {engine.CurrentActivityDescription}");
             foreach (var layer in host.Layers.GetAllLayers().OfType<HostTileLayer>())

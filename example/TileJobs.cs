@@ -1,7 +1,6 @@
 // The example's jobs: tiles.
 using System;
 using System.Linq;
-using System.Threading;
 using Maps.Plugins.Interfaces;
 using Rendario.Applications.Perseus.Plugin.LA.Manager;
 
@@ -34,19 +33,19 @@ namespace LaExample
             Console.WriteLine($"Layer '{layer.DisplayName}' {layer.Columns} x {layer.Rows}, tile HFW {layer.TileHfw}, can be acquired: " +
                 $"{tileLayerManager.CanBeAcquired(layer, out var reason)} {reason}");
 
-            var ended = new ManualResetEventSlim();
-            engine.Completed += (o, e) => { Console.WriteLine("Engine: completed."); ended.Set(); };
-            engine.Stopped += (o, e) => { Console.WriteLine("Engine: stopped."); ended.Set(); };
-            engine.Error += (o, e) => { Console.WriteLine("Engine error: " + e.Exception.Message); ended.Set(); };
+            engine.Completed += (o, e) => Console.WriteLine("Engine: completed.");
+            engine.Stopped += (o, e) => Console.WriteLine("Engine: stopped.");
+            engine.Error += (o, e) => Console.WriteLine("Engine error: " + e.Exception.Message);
             host.Requests.RequestAcquisition(layer.Guid);
-            foreach (var job in host.Director.QueuedJobs.OfType<LaTileSetAcquistionJob>())
+            var job = host.Director.QueuedJobs.OfType<LaTileSetAcquistionJob>().FirstOrDefault();
+            if (job != null)
             {
                 Console.WriteLine($"Queued: '{job.DisplayName}' for layer {job.TileLayerGuid}, {job.DataSpaceNeeded} bytes, scheduled: {job.IsScheduled}");
             }
             Console.WriteLine($"Tile engine can start: {engine.CanStart}");
-            if (engine.CurrentJob != null)
+            if (job != null && Started(job))
             {
-                ended.Wait(TimeSpan.FromMinutes(1));
+                WaitForJob(job, TimeSpan.FromMinutes(1));
             }
             Console.WriteLine($"Engine: {engine.State}, {engine.CurrentActivityDescription}; jobs queued: {host.Director.QueuedJobs.Count}");
             foreach (var image in host.Images.Images.Where(i => i.Kind == "Tile"))
