@@ -101,7 +101,7 @@ namespace LaExample
                 ObjectiveMagnification = "20",
                 ZStackOption = ZStackOption.Relative,
                 NumberOfPlanes = args.Length > 0 ? int.Parse(args[0]) : 5,
-                Spacing = new Length(args.Length > 1 ? args[1] : "2 um"),
+                Spacing = new Length(args.Length > 1 ? Number(args[1]) : 2, LinearUnit.Micrometers),
                 FocusStart = new Length(3995, LinearUnit.Micrometers)
             };
             parameters.Channels.Add(new ChannelParameters { Name = "GFP", Exposure = new Dwell(50, TimeUnit.MilliSeconds), Intensity = new Percentage(80) });
