@@ -224,9 +224,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             // Tell data cache that we are about to create data for the given tile layer.
             dataCache.GetOrCreateParameters(layer);
 
-            // This return value cancels layer creation, as documented above, even though the
-            // parameters were just created in the cache.
-            return true;
+            return false;
         }
 
         /// <summary>
@@ -458,9 +456,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
                 if (this.IsScanRotationSupported)
                 {
-                    // The new scan rotation is the stage angle added to itself; the proposed
-                    // LayerRotation is not used. Example: a 30° stage angle gives 60°.
-                    rotation = new Angle(parameters.StageRotation.Degrees + parameters.StageRotation.Degrees, Angle.AngleUnit.Degrees);
+                    // The new scan rotation is the proposed LayerRotation plus the stage angle.
+                    // Example: 10° on a 30° stage angle gives 40°.
+                    rotation = new Angle(parameters.LayerRotation.Degrees + parameters.StageRotation.Degrees, Angle.AngleUnit.Degrees);
                 }
                 else
                 {

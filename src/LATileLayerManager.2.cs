@@ -535,6 +535,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             if (templateClone == null)
             {
                 templateClone = new LaAcquisitionParameters();
+                template.PluginParametersObject = templateClone;
             }
             templateClone.CopyFrom(parameters);
 
@@ -585,7 +586,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 if (IsScanRotationSupported)
                 {
                     // Both rotation flags are constant false here, so this branch is never taken.
-                    valLayerRotation = new Angle(parameters.StageRotation.Degrees + parameters.StageRotation.Degrees, Angle.AngleUnit.Degrees);
+                    valLayerRotation = new Angle(parameters.LayerRotation.Degrees + parameters.StageRotation.Degrees, Angle.AngleUnit.Degrees);
                 }
                 else
                 {

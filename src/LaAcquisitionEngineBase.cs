@@ -157,9 +157,10 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         private void InternalStop(object o)
         {
-            // The task is read again here because Cleanup may have cleared it between queueing and
-            // running.
-            if (task != null) task.Stop();
+            // The task is read once here because Cleanup may clear it between queueing and
+            // running, or between the check and the call.
+            var current = task;
+            if (current != null) current.Stop();
         }
 
         public JobState State

@@ -474,6 +474,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 FocusOption = other.FocusOption;
                 if (!options.IgnoreFocus)
                     Focus = other.Focus;                        
+                AutoFocusChannel = other.AutoFocusChannel;
                 AutoFocusStepSize = other.AutoFocusStepSize;
                 ZStackOption = other.ZStackOption;
                 FocusStart = other.FocusStart;

@@ -27,6 +27,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         bool jobCompleted;
 
+        string failure;
+
         public LaChamberOverviewJobEngine(NavCamAcquisition navCamAcquisition)
         {
             this.navCamAcquisition = navCamAcquisition;
@@ -34,8 +36,11 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         protected override void AcquireCurrentJob()
         {
-            // Cleared before the request so success from an earlier run is not counted.
+            // Cleared before the request so the outcome or a late signal of an earlier run is not
+            // counted.
             jobCompleted = false;
+            failure = null;
+            jobCompleteHandle.Reset();
             // Unsubscribed first, so that a completion calls this handler once however many runs
             // there were.
             navCamAcquisition.NavCamAcquisitionComplete -= NavCamAcquisitionOnNavCamAcquisitionComplete;
@@ -48,7 +53,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             jobCompleteHandle.WaitOne(TimeSpan.FromSeconds(30));
             if (!jobCompleted)
             {
-                throw new Exception("Nav cam acquisition timed out.");
+                throw new Exception(failure ?? "Nav cam acquisition timed out.");
             }
         }
 
@@ -61,9 +66,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             }
             else
             {
-                // This exception is thrown in the code that raises the completion event, not in
-                // AcquireCurrentJob; the waiting job then ends by timeout.
-                throw new Exception("Nav cam acquisition failed. " + e.ErrorMessage);
+                // The failure ends the wait at once and is reported by AcquireCurrentJob.
+                failure = "Nav cam acquisition failed. " + e.ErrorMessage;
+                jobCompleteHandle.Set();
             }
         }
 

@@ -191,10 +191,10 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 						imgLayer.AddChannel(channelDef);
 					}
 
-					// Tile pixel size is image size over pixel size, truncated; e.g. 665.6 um /
+					// Tile pixel size is image size over pixel size, rounded; e.g. 665.6 um /
 					// 0.65 um gives 1024.
-					imgLayer.TilePixelHeight = (int)(dim.PictureSize_um.Height / dim.PixelSize_um.Height);
-					imgLayer.TilePixelWidth = (int)(dim.PictureSize_um.Width / dim.PixelSize_um.Width);
+					imgLayer.TilePixelHeight = (int)Math.Round(dim.PictureSize_um.Height / dim.PixelSize_um.Height);
+					imgLayer.TilePixelWidth = (int)Math.Round(dim.PictureSize_um.Width / dim.PixelSize_um.Width);
 					imgLayer.HorizontalOverlap = dim.OverlapX;
 					imgLayer.VerticalOverlap = dim.OverlapY;
 

@@ -212,8 +212,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 			parameters.CopyFrom(definedAcquisitionParameters as LaFiducialParameters);
 
 			// apply recurring calibration parameters
-			this.currentCalibratedFiducialParameters = calibratedAcqusitionParameters as LaFiducialParameters;
-			// Kept as the base onto which later changesets are merged.
+			this.currentCalibratedFiducialParameters = (calibratedAcqusitionParameters as LaFiducialParameters)?.CreateCopy();
+			// A copy is kept as the base onto which later changesets are merged, so the caller's
+			// calibration is not changed.
 			parameters.CopyFrom(this.currentCalibratedFiducialParameters);
 
 			// apply calibration changes

@@ -50,9 +50,10 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             laMicroscopeManager.IsConnectedChanged += laMicroscopeManager_IsConnectedChanged;
 
             UpdateFocusStepChoices();
-            // Needs at least three choices. With the built-in list this selects 1.0 µm. The setter
-            // also pushes the step to the manager, even before the microscope is connected.
-            FocusStep = FocusStepChoices[2];
+            // The third choice, or the last one when there are fewer. With the built-in list this
+            // selects 1.0 µm. The setter also pushes the step to the manager, even before the
+            // microscope is connected.
+            FocusStep = FocusStepChoices[Math.Min(2, FocusStepChoices.Count - 1)];
 
             if (laMicroscopeManager.IsConnected)
             {
@@ -68,6 +69,12 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             FocusLimits = laMicroscopeManager.FocusLimits;
             Focus = laMicroscopeManager.CurrentFocus;
 
+            // The channel of an earlier connection is let go first, so its gamma changes are no
+            // longer forwarded.
+            if (currentChannel != null)
+            {
+                currentChannel.PropertyChanged -= CurrentAcquisitionChannel_PropertyChanged;
+            }
             currentChannel = laMicroscopeManager.CurrentAcquisitionChannel;
             if (currentChannel != null)
             {
@@ -201,8 +208,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             ImageReceived(obj);
             // The acknowledgement is sent only after every NewFrameAvailable handler has returned.
             // It is sent even when handling failed, because ImageReceived logs and swallows its
-            // exceptions.
-            sharedMem.SendAcknowledge("OK");
+            // exceptions, and not when the memory was closed meanwhile.
+            sharedMem?.SendAcknowledge("OK");
         }
 
         private unsafe void ImageReceived(Image16BitDeviceData obj)
@@ -246,6 +253,10 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 laMicroscopeManager.CurrentObjectiveChanged -= laMicroscopeManager_CurrentObjectiveChanged;
                 laMicroscopeManager.IsConnectedChanged -= laMicroscopeManager_IsConnectedChanged;
                 laMicroscopeManager = null;
+                if (currentChannel != null)
+                {
+                    currentChannel.PropertyChanged -= CurrentAcquisitionChannel_PropertyChanged;
+                }
 
                 // Runs after the manager reference is dropped. It only touches the shared memory.
                 DisconnectSharedMemory();

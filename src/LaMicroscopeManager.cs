@@ -373,7 +373,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 };
                 PopulateAcquisitionModes();
                 PopulateObjectives();
-                this.CurrentObjective = this.AvailableObjectives[microscope.GetObjective()];
+                int objectiveIndex = microscope.GetObjective();
+                this.CurrentObjective = this.AvailableObjectives.First(o => o.Index == objectiveIndex);
                 this.CameraMaxIntensity = (ushort)microscope.GetCameraMaxIntensity();
 
                 PopulatePredefinedExperiments();
@@ -744,7 +745,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         private void microscope_ObjectiveChanged(object sender, ObjectiveChangedEventArgs e)
         {
-            ThreadPool.QueueUserWorkItem(o => CurrentObjective = this.AvailableObjectives[e.Index]);
+            // Empty turret slots are left out of AvailableObjectives, so the slot index is matched.
+            ThreadPool.QueueUserWorkItem(o => CurrentObjective = this.AvailableObjectives.First(objective => objective.Index == e.Index));
         }
 
         private LaObjective ConvertObjective(ObjectiveInfo info, int index)
@@ -903,33 +905,39 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         /// <summary>
         /// Maps takes a system lock while the microscope or acquisition is held by an owner other
-        /// than "MAPS", and releases it once neither is. Both lock infos have to be non-null here,
-        /// so this must only run after they have been read from the service.
+        /// than "MAPS", and releases it once neither is. A lock info that is not known (before it
+        /// is read, or after a disconnect) counts as not locked. Calls from several pool threads
+        /// take turns, so only one system lock is ever held.
         /// </summary>
         private void UpdateLaLock()
         {
-            bool laIsLocked = false;
-
-            if ((!IsMapsLock(microscopeLock.Owner) && microscopeLock.IsLocked) ||
-                (!IsMapsLock(acqLock.Owner) && acqLock.IsLocked))
+            lock (laKey)
             {
-                laIsLocked = true;
-            }
+                bool laIsLocked = false;
+                var microscopeLockInfo = microscopeLock;
+                var acqLockInfo = acqLock;
 
-            // lock MAPS If LA is locked and we are not locked already.
-            if (!this.systemLockService.IsLocked & laIsLocked)
-            {
-                if (laLock == null)
+                if ((microscopeLockInfo != null && !IsMapsLock(microscopeLockInfo.Owner) && microscopeLockInfo.IsLocked) ||
+                    (acqLockInfo != null && !IsMapsLock(acqLockInfo.Owner) && acqLockInfo.IsLocked))
                 {
-                    laLock = this.systemLockService.Lock(laKey);
+                    laIsLocked = true;
                 }
-            }
 
-            // unlock MAPS if LA is not locked.
-            if (!laIsLocked && laLock != null)
-            {
-                laLock.Dispose();
-                laLock = null;
+                // lock MAPS If LA is locked and we are not locked already.
+                if (!this.systemLockService.IsLocked & laIsLocked)
+                {
+                    if (laLock == null)
+                    {
+                        laLock = this.systemLockService.Lock(laKey);
+                    }
+                }
+
+                // unlock MAPS if LA is not locked.
+                if (!laIsLocked && laLock != null)
+                {
+                    laLock.Dispose();
+                    laLock = null;
+                }
             }
         }
 
@@ -1270,14 +1278,14 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         }
 
         /// <summary>
-        /// The magnification strings must parse as integers, or Int32.Parse throws. An exact match
+        /// The magnification strings must parse as numbers, such as 20 or 2.5. An exact match
         /// with the right immersion wins; otherwise the closest magnification is chosen. If no
         /// objective matches the immersion, bestMatch stays null.
         /// </summary>
         private void SetBestObjective(object key, string objectiveMagnification, ObjectiveImmersion? immersion = null)
         {
-            int oMag = Int32.Parse(objectiveMagnification);
-            int bestDistance = int.MaxValue;
+            double oMag = Double.Parse(objectiveMagnification, System.Globalization.CultureInfo.InvariantCulture);
+            double bestDistance = double.MaxValue;
             LaObjective bestMatch = null;
             foreach (LaObjective objective in this.AvailableObjectives)
             {
@@ -1288,7 +1296,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                         bestMatch = objective;
                         break;
                     }
-                    int distance = Math.Abs(oMag - Int32.Parse(objective.Magnification));
+                    double distance = Math.Abs(oMag - Double.Parse(objective.Magnification, System.Globalization.CultureInfo.InvariantCulture));
                     if (distance < bestDistance)
                     {
                         bestDistance = distance;
@@ -1878,15 +1886,16 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             string directory = Path.GetDirectoryName(targetPath);
             Directory.CreateDirectory(directory);
 
-            Stream imageStreamSource = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-            TiffBitmapDecoder decoder = new TiffBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
-            BitmapSource bitmapSource = decoder.Frames[0];
-
-            bitmapSource = Recode(bitmapSource, min, max);
-
+            BitmapSource bitmapSource;
             // The source stream is closed before the source file is deleted, since an open handle
-            // would block the delete.
-            imageStreamSource.Dispose();
+            // would block the delete; it is closed when decoding or recoding fails, too.
+            using (Stream imageStreamSource = new FileStream(sourcePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                TiffBitmapDecoder decoder = new TiffBitmapDecoder(imageStreamSource, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+                bitmapSource = decoder.Frames[0];
+
+                bitmapSource = Recode(bitmapSource, min, max);
+            }
 
             if (deleteSourceFile)
             {
@@ -1895,9 +1904,10 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
             TiffBitmapEncoder tiffBitmapEncoder = new TiffBitmapEncoder();
             tiffBitmapEncoder.Frames.Add(BitmapFrame.Create(bitmapSource));
-            FileStream fileStreamTarget = new FileStream(targetPath, FileMode.CreateNew, FileAccess.Write);
-            tiffBitmapEncoder.Save(fileStreamTarget);
-            fileStreamTarget.Dispose();
+            using (FileStream fileStreamTarget = new FileStream(targetPath, FileMode.CreateNew, FileAccess.Write))
+            {
+                tiffBitmapEncoder.Save(fileStreamTarget);
+            }
         }
 
         /// <summary>
@@ -2057,8 +2067,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             {
                 // we have to change the pixel width and height first, 
                 // as the image width is derived from tile width x pixel x overlap
-                tileLayer.TilePixelWidth = (int)(pictureSizeUm.Width / pixelSizeUm.Width);
-                tileLayer.TilePixelHeight = (int)(pictureSizeUm.Height / pixelSizeUm.Height);
+                tileLayer.TilePixelWidth = ResolutionWidth;
+                tileLayer.TilePixelHeight = ResolutionHeight;
             }
 
             parameters.ObjectiveMagnification = CurrentObjective.Magnification;

@@ -15,7 +15,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 	/// </summary>
 	public class LaPreviewJobEngine : JobEngineBase
 	{
-		public static readonly Guid Guid = new Guid("{1AB68504-FC85-4FE0-9F9A-FC4D50B6B63C}");
+		public static readonly Guid Guid = new Guid("{7C1E3F7E-6BAE-425F-82FC-406F4928696D}");
 		public static readonly PreviewGroupDescriptor OpticalPreviewGroupDescriptor = new PreviewGroupDescriptor(new Guid("{664C9E97-4738-4DE1-BB98-17062E4E95F9}"), "Optical Preview Images");
 
 		private static readonly AutoResetEvent LockReleasedSignal = new AutoResetEvent(false);

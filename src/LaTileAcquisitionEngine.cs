@@ -101,7 +101,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 throw new ArgumentException("Wrong job type.");
             }
             // The cast throws if the found layer is not a tile layer; a missing layer makes the
-            // next line fail on null.
+            // next line fail on null, which is reported as a timeout below.
             JobTileLayer = (ITileLayer)layerManagerService.FindLayer(((LaTileSetAcquistionJob)job).TileLayerGuid);
             try
             {
@@ -111,7 +111,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             }
             catch
             {
-                throw new System.TimeoutException("Cannot obtain exclusive lock for layer " + JobTileLayer.DisplayName);
+                throw new System.TimeoutException("Cannot obtain exclusive lock for layer " + JobTileLayer?.DisplayName);
             }
             base.Start(job);
         }

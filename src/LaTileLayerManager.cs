@@ -198,7 +198,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         /// <inheritdoc/>
         protected override void CreateDefaultProcessParameters(ITileLayer tileLayer)
         {
-            var acquisitionParameters = new LaAcquisitionParameters ();
+            // Parameters stored earlier for the layer, such as its colour scheme, are kept.
+            var acquisitionParameters = TileLayerDataCache.GetParameters(tileLayer) ?? new LaAcquisitionParameters ();
             
             // Planes cover the first-plane distance in steps of the spacing, at least 2; distance
             // 10 um with spacing 2 um gives 5. Zero spacing gives infinity or NaN before the cast,

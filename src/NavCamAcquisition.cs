@@ -90,9 +90,12 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             }
             catch (Exception)
             {
-                // The request never started, so no completion event will arrive to free the lock;
-                // release it here before rethrowing.
+                // The request never started, so no completion event will arrive to free the lock
+                // and detach the handlers; do both here before rethrowing.
+                microscopeProxy.ErrorHappened -= proxy_ErrorHappened;
+                microscopeProxy.MicroscopeLockedChanged -= proxy_MicroscopeLockedChanged;
                 systemLock.Dispose();
+                systemLock = null;
                 throw;
             }
         }

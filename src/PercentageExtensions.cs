@@ -27,8 +27,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         /// <returns>double LA percentage</returns>
         public static double ToDoubleLaPercent(this Percentage p)
         {
-            // Rendario Percentage holds a fraction, so 0.25 becomes 25.0 here; the reverse call
-            // passes the value straight through without dividing by 100.
+            // ToDouble gives the fraction, so 25 % becomes 25.0 here. A Percentage is built from
+            // and holds the percent value itself, so the reverse call needs no division by 100.
             return p.ToDouble() * 100.0;
         }
     }

@@ -335,11 +335,12 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                     Log.Write(
                             $"Invoking ILaServiceProxy.AcquireMultiChannelTileSet({topLeftUm.X}, {topLeftUm.Y}, {bottomRightUm.X}, {bottomRightUm.Y}, {columns}, {rows}, {overlapX}, {overlapY}, {guid}, {useAutofocus}, Channel Count: {protocolAcquisitionChannels.Count}",
                             LogSeverity.Info, "Notification", "TileAcquisitionTask");
-                    // AutoFocusChannel is used as an index here without a range check.
+                    // As in RunAutoFocus, an out-of-range AutoFocusChannel selects no channel.
                     // afProtocolChannel is null when that channel is not among the requested
                     // channels.
-                    var afchannel = laMicroscopeManager.AvailableAcquisitionChannels[parameters.AutoFocusChannel];
-                    ProtocolAcquisitionChannel afProtocolChannel = protocolAcquisitionChannels.FirstOrDefault(chan => chan.Channel.ChannelName.Equals(afchannel.Name));
+                    var afchannel = parameters.AutoFocusChannel >= 0 && parameters.AutoFocusChannel < laMicroscopeManager.AvailableAcquisitionChannels.Count
+                                    ? laMicroscopeManager.AvailableAcquisitionChannels[parameters.AutoFocusChannel] : null;
+                    ProtocolAcquisitionChannel afProtocolChannel = protocolAcquisitionChannels.FirstOrDefault(chan => afchannel != null && chan.Channel.ChannelName.Equals(afchannel.Name));
                     proxy.AcquireMultiChannelTileSet(topLeftUm.X,
                                                      topLeftUm.Y,
                                                      bottomRightUm.X,
@@ -428,10 +429,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         private Length DetermineGoodAutoFocusStep()
         {
-            // The magnification is the text before the first '/'. int.Parse throws if that text is
-            // not an integer.
+            // The magnification is the text before the first '/', read as a number such as 2.5.
             string magNumber = parameters.ObjectiveMagnification.Split('/')[0]; // Format = 5/0.14 for example
-            int mag = int.Parse(magNumber);
+            double mag = double.Parse(magNumber, System.Globalization.CultureInfo.InvariantCulture);
             // 50 um below 10x, 10 um from 10x, 5 um from 40x. For example, "20/0.5" gives 10 um.
             int stepSizeUm = 50;
             if (mag >= 40)

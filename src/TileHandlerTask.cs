@@ -179,14 +179,14 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             public int RemainingImages { get; private set; }
 
             /// <summary>
-            /// True before the first image. A tile needing zero images also counts as starting,
-            /// because the remaining count is already at or below zero.
+            /// True before the first image only, so an extra image on a finished tile does not start
+            /// it again. A tile needing zero images also counts as starting before its first image.
             /// </summary>
             public bool IsStarting
             {
                 get
                 {
-                    return RemainingImages <= 0 || RemainingImages == NeededImages;
+                    return RemainingImages == NeededImages;
                 }
             }
 

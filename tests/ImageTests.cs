@@ -15,7 +15,7 @@ namespace LaManager.Tests
 {
     public class ImageTests
     {
-        // The snapshot and preview engines share a GUID, so the job type alone picks the engine; here it fails unconnected.
+        // Each of the snapshot and preview engines serves its own job type, under its own GUID; here it fails unconnected.
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -26,6 +26,7 @@ namespace LaManager.Tests
             host.Plugin.SnapshotJobEngine.Error += (o, e) => snapshotError = e.Exception;
             host.Plugin.PreviewJobEngine.Error += (o, e) => previewError = e.Exception;
             IJob job = preview ? new LaPreviewJob() : (IJob)new LaSnapshotJob();
+            Assert.NotEqual(host.Plugin.SnapshotJobEngine.EngineGuid, host.Plugin.PreviewJobEngine.EngineGuid);
 
             Assert.True(host.Director.QueueJob(job));
             host.Director.TryStart();

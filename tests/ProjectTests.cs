@@ -12,6 +12,7 @@ using Rendario.Types;
 using Xunit;
 using LegacyTileLayer = Rendario.Applications.Perseus.Project.TileLayer;
 using Position = Rendario.Applications.Perseus.Base.Types.Position;
+using Angle = Rendario.Applications.Perseus.Base.Types.Angle;
 
 namespace LaManager.Tests
 {
@@ -60,6 +61,12 @@ namespace LaManager.Tests
             Assert.True(manager.CanServe(layer));
             Assert.False(manager.CanBeAcquired(layer, out string reason));
             Assert.Equal("This tile set is from a Predefined Experiment", reason);
+
+            // Without stage rotation, the stage angle moves into the proposed scan rotation.
+            var um = Rendario.Applications.Perseus.Base.Types.Length.FromMicrometers(100);
+            var valid = manager.GetValidTileLayerCreationParameters(new PreviewTileLayerCreationParameters(um, um, Angle.FromDegrees(10), um, um, Angle.FromDegrees(30)));
+            Assert.Equal(40, valid.LayerRotation.Degrees, 6);
+            Assert.Equal(0, valid.StageRotation.Degrees);
         }
 
         private ITileLayer Layer(uint columns, uint rows, int channels, uint planes, uint timeFrames)

@@ -82,6 +82,12 @@ namespace LaManager.Tests
             Assert.True(Manager.CanApplyTemplateOn(target, saved));
             saved.Mode = "Widefield";
             Assert.False(Manager.CanApplyTemplateOn(target, saved));
+
+            // A template without a parameter object gets the layer's parameters as object and as text.
+            var empty = new Template { TileLayer = target };
+            Assert.True(Manager.OnApplyTileLayer(target, empty));
+            Assert.Equal(new[] { "DAPI", "GFP" }, ((LaAcquisitionParameters)empty.PluginParametersObject).Channels.Select(c => c.Name));
+            Assert.NotNull(empty.SerializedPluginParameters);
         }
 
         [Fact]
@@ -132,6 +138,7 @@ namespace LaManager.Tests
             {
                 Focus = new RLength(20, Unit.Micrometers),
                 NumberOfPlanes = 4,
+                AutoFocusChannel = 1,
                 WDInterpolationData = new LaWdInterpolationData { Point1Distance = Length.FromMicrometers(3) },
                 Channels = new List<ChannelParameters> { new ChannelParameters { Name = "DAPI" } }
             };
@@ -144,6 +151,7 @@ namespace LaManager.Tests
 
             Assert.Equal(ignoreFocus ? null : source.Focus, copy.Focus);
             Assert.Equal(4, copy.NumberOfPlanes);
+            Assert.Equal(1, copy.AutoFocusChannel);
             Assert.Equal("DAPI", copy.Channels.Single().Name);
             Assert.Equal(3, copy.WDInterpolationData.Point1Distance.Value.Micrometers);
         }
