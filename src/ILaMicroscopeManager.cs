@@ -272,7 +272,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         /// Returns false and lists, in missingChannels, the channel names from the parameters that
         /// the microscope cannot supply.
         /// </summary>
-        bool CheckChannelAvailability(LaAcquisitionParameters layer, out List<string> missingChannels);
+        bool CheckChannelAvailability(LaAcquisitionParameters parameters, out List<string> missingChannels);
 
         bool CorrectTiltSupported { get; }
         /// <summary>

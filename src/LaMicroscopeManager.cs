@@ -248,7 +248,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 Min = Dwell.Zero,
                 Max = new Dwell(10, TimeUnit.Seconds)
             };
-            this.CameraMaxIntensity = 65535;
+            this.CameraMaxIntensity = ushort.MaxValue;
             this.AvailableAcquisitionModes = new List<LaAcquisitionMode>();
             focusStepSize = Length.FromMicrometers(1);
 
@@ -493,8 +493,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         {
             if (microscope != null)
             {
-                ushort cameraMaxIntensity = (ushort)microscope.GetCameraMaxIntensity();
-                this.CameraMaxIntensity = cameraMaxIntensity;
+                this.CameraMaxIntensity = (ushort)microscope.GetCameraMaxIntensity();
             }
         }
 
@@ -869,11 +868,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         private void microscope_ImageAcquired(object sender, ImageAcquiredEventArgs e)
         {
-            Guid snap = Guid.Empty;
-
             // Only images tagged with an empty Guid are treated as snapshots; images from the live
             // stream and other tagged acquisitions are ignored here.
-            if (snap.Equals(e.Guid))
+            if (Guid.Empty.Equals(e.Guid))
             {
                 ushort min = (ushort)e.MinPixelValue;
                 ushort max = (ushort)e.MaxPixelValue;
@@ -1242,7 +1239,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                         using (ManualResetEvent objectiveSignal = new ManualResetEvent(false))
                         {
                             EventHandler<Rendario.Applications.Perseus.Base.Types.EventArgs<LaObjective>> setObjectiveCompleteAction =
-                                (d, e) =>
+                                (sender, e) =>
                                 {
                                     objectiveSignal.Set();
                                 };
@@ -1351,8 +1348,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 // Only sanity check scheduling, queuing should already be verified (but may change after)
                 if (job.IsScheduled)
                 {
-                    var verified = VerifyConsistentImmersionForQueueTileLayer(tileSetJob.TileLayer);
-                    if (!verified)
+                    if (!VerifyConsistentImmersionForQueueTileLayer(tileSetJob.TileLayer))
                     {
                         // If this fails, undo the scheduling.
                         job.IsScheduled = false;
@@ -1551,9 +1547,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         {
             get
             {
-                FovRectangle bounds = new FovRectangle(CurrentStagePosition.X.Value, CurrentStagePosition.Y.Value,
+                return new FovRectangle(CurrentStagePosition.X.Value, CurrentStagePosition.Y.Value,
                     Length.FromMicrometers(pictureSizeUm.Width), Length.FromMicrometers(pictureSizeUm.Height));
-                return bounds;
             }
         }
 
@@ -1621,9 +1616,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 ushort max = (ushort)eventArgs.MaxPixelValue;
 
                 // the 16bpp image is converted into 8bpp image for display.
-                string filePath = ConvertTo8bpp(eventArgs.FilePath, min, max, true);
-
-                return filePath;
+                return ConvertTo8bpp(eventArgs.FilePath, min, max, true);
             }
         }
 
@@ -1639,9 +1632,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 ushort max = (ushort)eventArgs.MaxPixelValue;
 
                 // the 16bpp image is converted into 8bpp image for display.
-                string filePath = ConvertTo8bpp(eventArgs.FilePath, min, max, true);
-
-                return filePath;
+                return ConvertTo8bpp(eventArgs.FilePath, min, max, true);
             }
         }
 
@@ -1719,16 +1710,15 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             }
         }
 
-        private void MoveToInternal(object o)
+        private void MoveToInternal(MoveToArgs args)
         {
-            MoveToArgs args = (MoveToArgs)o;
             System.Windows.Point position = MapsToLa(args.Position);
 
             // The wait ends either on the first stage position event or after 30 seconds, so
             // moving to the current position still returns.
             using (AutoResetEvent signal = new AutoResetEvent(false))
             {
-                EventHandler<StagePositionUmEventArgs> setPosCompleteAction = (d, d2) =>
+                EventHandler<StagePositionUmEventArgs> setPosCompleteAction = (sender, e) =>
                 {
                     signal.Set();
                 };
@@ -1789,8 +1779,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             Length x = Length.FromMicrometers(pUm.X - stageRangeUm.Width / 2);
             Length y = Length.FromMicrometers(-pUm.Y + stageRangeUm.Height / 2);
             Angle angle = Angle.FromRadians(0);
-            Position p = new Position(x, y, null, angle, null, null);
-            return p;
+            return new Position(x, y, null, angle, null, null);
         }
 
         public static Length LaToMapsX(Length x)
@@ -1831,8 +1820,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         public TimeSpan EstimateAcquisitionTime(ITileLayer tileLayer)
         {
-            TimeSpan estimatedAcqTime = new TimeSpan();
-            return estimatedAcqTime;
+            return new TimeSpan();
         }
 
         public bool PreviewHereWithHfwSupported { get { return false; } }
@@ -1915,12 +1903,12 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         /// Input in any other bit depth is returned unchanged. Example: with min 1000 and max 3000,
         /// a pixel of 2000 becomes (2000-1000)/2000*65535 = 32767.
         /// </summary>
-        public static unsafe BitmapSource Recode(BitmapSource bitmapSource2, ushort min, ushort max)
+        public static unsafe BitmapSource Recode(BitmapSource bitmapSource, ushort min, ushort max)
         {
             // Look at first frame, recode if 16 bit grayscale
-            if (bitmapSource2.Format.BitsPerPixel == 16)
+            if (bitmapSource.Format.BitsPerPixel == 16)
             {
-                WriteableBitmap writeableBitmap = new WriteableBitmap(bitmapSource2);
+                WriteableBitmap writeableBitmap = new WriteableBitmap(bitmapSource);
 
                 writeableBitmap.Lock();
 
@@ -1928,13 +1916,13 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 // scanned from the image first.
                 if (0 >= max)
                 {
-                    min = 65535;
+                    min = ushort.MaxValue;
                     max = 0;
 
                     // Determine the pixel min max from the image.
-                    for (int y = 0; y < bitmapSource2.PixelHeight; y++)
+                    for (int y = 0; y < bitmapSource.PixelHeight; y++)
                     {
-                        for (int x = 0; x < bitmapSource2.PixelWidth; x++)
+                        for (int x = 0; x < bitmapSource.PixelWidth; x++)
                         {
                             byte* start = (byte*)writeableBitmap.BackBuffer.ToPointer();
                             start += (y * writeableBitmap.BackBufferStride);
@@ -1958,9 +1946,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 // which gives a division by zero and a NaN that then falls through to the cast.
                 ushort range = (ushort)(max - min);
 
-                for (int i = 0; i < bitmapSource2.PixelHeight; i++)
+                for (int i = 0; i < bitmapSource.PixelHeight; i++)
                 {
-                    for (int j = 0; j < bitmapSource2.PixelWidth; j++)
+                    for (int j = 0; j < bitmapSource.PixelWidth; j++)
                     {
                         byte* start = (byte*)writeableBitmap.BackBuffer.ToPointer();
                         start += (i * writeableBitmap.BackBufferStride);
@@ -1969,18 +1957,18 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
                         // The value is still on the 16-bit scale here; only the Gray8 conversion
                         // below brings it down to 8 bits.
-                        double pixel8 = (double)(pixel16 - min) / (double)range * 65535;
-                        if (pixel8 > 65535)
+                        double scaledPixel = (double)(pixel16 - min) / range * ushort.MaxValue;
+                        if (scaledPixel > ushort.MaxValue)
                         {
-                            pixel16 = 65535;
+                            pixel16 = ushort.MaxValue;
                         }
-                        else if (pixel8 < 0)
+                        else if (scaledPixel < 0)
                         {
                             pixel16 = 0;
                         }
                         else
                         {
-                            pixel16 = (ushort)pixel8;
+                            pixel16 = (ushort)scaledPixel;
                         }
 
                         *(ushort*)start = pixel16;
@@ -1989,21 +1977,21 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
                 // Marks the whole buffer as changed so the edits made through the back buffer
                 // pointer are seen by the format conversion.
-                writeableBitmap.AddDirtyRect(new Int32Rect(0, 0, bitmapSource2.PixelWidth, bitmapSource2.PixelHeight));
+                writeableBitmap.AddDirtyRect(new Int32Rect(0, 0, bitmapSource.PixelWidth, bitmapSource.PixelHeight));
 
                 writeableBitmap.Unlock();
 
-                bitmapSource2 = writeableBitmap;
+                bitmapSource = writeableBitmap;
                 FormatConvertedBitmap convertedBitmap = new FormatConvertedBitmap();
                 convertedBitmap.BeginInit();
-                convertedBitmap.Source = bitmapSource2;
+                convertedBitmap.Source = bitmapSource;
                 convertedBitmap.DestinationFormat = System.Windows.Media.PixelFormats.Gray8;
                 convertedBitmap.EndInit();
 
-                bitmapSource2 = convertedBitmap;
+                bitmapSource = convertedBitmap;
             }
 
-            return bitmapSource2;
+            return bitmapSource;
         }
 
         public bool CanApplyTileSetDefinition(ITileLayer tileLayer)
@@ -2161,8 +2149,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         // match up.  Error if not, and provide the missing channel(s) in the output list.
         public bool CheckChannelAvailability(LaAcquisitionParameters parameters, out List<string> missingChannels)
         {
-            var channelsFound = new List<string>();
-            missingChannels = channelsFound;
+            missingChannels = new List<string>();
 
             if (!IsConnected)
             {
@@ -2197,7 +2184,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         public event EventHandler<Rendario.Applications.Perseus.Base.Types.EventArgs<bool>> CanRotateStageChanged;
 
-        public bool CorrectTiltSupported { get { return (this.laFeatureSupport).SupportsTiltCorrection; } }
+        public bool CorrectTiltSupported { get { return this.laFeatureSupport.SupportsTiltCorrection; } }
 
         public void CalibrateTilt(IWdInterpolationData interpolationData)
         {
