@@ -185,9 +185,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         {
             // Experiment files always count as zero, so the total comes only from the requested
             // core and pyramid estimates.
-            var experimentSize = new DataSize(0, 0);
-
-            return experimentSize;
+            return new DataSize(0, 0);
         }
 
         /// <summary>
@@ -470,10 +468,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 rotation = Angle.FromDegrees(0);
             }
 
-            PreviewTileLayerCreationParameters validParameters =
-                new PreviewTileLayerCreationParameters(x, y, rotation, width, height, stageRotation);
-
-            return validParameters;
+            return new PreviewTileLayerCreationParameters(x, y, rotation, width, height, stageRotation);
         }
 
         /// <summary>
@@ -486,22 +481,19 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         private Position CompensateLocationWithoutStageR(Length x, Length y, Angle stageRotation)
         {
             // Rotates about the origin in micrometers; Matrix.Rotate takes degrees.
-            Point tempPoint = new Point(x.Micrometers, y.Micrometers);
+            Point center = new Point(x.Micrometers, y.Micrometers);
             Matrix matrix = new Matrix();
-            double angle = stageRotation.Degrees;
-            matrix.Rotate(angle);
-            tempPoint = matrix.Transform(tempPoint);
+            matrix.Rotate(stageRotation.Degrees);
+            center = matrix.Transform(center);
 
             // Z is left empty and the stage rotation is set to 0.
-            Position compensatedCenter = new Position(
-                new Length(tempPoint.X, Length.LengthUnit.Micrometers),
-                new Length(tempPoint.Y, Length.LengthUnit.Micrometers),
+            return new Position(
+                new Length(center.X, Length.LengthUnit.Micrometers),
+                new Length(center.Y, Length.LengthUnit.Micrometers),
                 Length.Empty,
                 Angle.FromDegrees(0),
                 Angle.Empty,
                 Angle.Empty);
-
-            return compensatedCenter;
         }
 
         #endregion

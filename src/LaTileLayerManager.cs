@@ -296,7 +296,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         #endregion
 
-        #region IN-PROGRESS Implementation of new interface components.
+        #region Implementation of new interface components.
 
         #region ITileLayer & layer management
 
@@ -373,8 +373,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 var target = targets[i];
                 var targetParameters = tileLayerDataCache.GetOrCreateParameters(target);
                 targetParameters.CopyFrom(parameters);
-                var list = new List<ChannelParameters> { targetParameters.Channels[i] };
-                targetParameters.Channels = list;
+                targetParameters.Channels = new List<ChannelParameters> { targetParameters.Channels[i] };
                 targetParameters.AutoFocusChannel = 0;
             }
         }
@@ -384,7 +383,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         #endregion
 
-        #region IN-PROGRESS Implementation of Template handling code
+        #region Implementation of Template handling code
 
         public bool CanServe(ITileSetTemplate template)
         {
@@ -466,9 +465,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 using (var stream =
                     new MemoryStream(Convert.FromBase64String(template.SerializedPluginParameters)))
                 {
-                    LaAcquisitionParameters newTemplate =
+                    template.PluginParametersObject =
                         Maps.Common.Utils.DataContractSerializer.Deserialize<LaAcquisitionParameters>(stream);
-                    template.PluginParametersObject = newTemplate;
                 }
             }
 
@@ -484,11 +482,11 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             {
                 // A parameter object of another type becomes null through the cast and is
                 // serialized as such.
-                var newTemplate = template.PluginParametersObject as LaAcquisitionParameters;
+                var templateParameters = template.PluginParametersObject as LaAcquisitionParameters;
 
                 using (var stream = new MemoryStream())
                 {
-                    Maps.Common.Utils.DataContractSerializer.Serialize(stream, newTemplate, false);
+                    Maps.Common.Utils.DataContractSerializer.Serialize(stream, templateParameters, false);
                     template.SerializedPluginParameters = Convert.ToBase64String(stream.ToArray());
                 }
             }
@@ -508,13 +506,13 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
             // A template without an LaAcquisitionParameters object leaves the layer's parameters
             // at their current or default values.
-            var templateClone = template.PluginParametersObject as LaAcquisitionParameters;
+            var templateParameters = template.PluginParametersObject as LaAcquisitionParameters;
 
             var parameters = tileLayerDataCache.GetOrCreateParameters(tileLayer);
 
-            if (templateClone != null)
+            if (templateParameters != null)
             {
-                parameters.CopyFrom(templateClone);
+                parameters.CopyFrom(templateParameters);
             }
 
             return true;
@@ -530,18 +528,18 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 return false;
 
             var parameters = tileLayerDataCache.GetOrCreateParameters(tileLayer);
-            var templateClone = template.PluginParametersObject as LaAcquisitionParameters;
+            var templateParameters = template.PluginParametersObject as LaAcquisitionParameters;
 
-            if (templateClone == null)
+            if (templateParameters == null)
             {
-                templateClone = new LaAcquisitionParameters();
-                template.PluginParametersObject = templateClone;
+                templateParameters = new LaAcquisitionParameters();
+                template.PluginParametersObject = templateParameters;
             }
-            templateClone.CopyFrom(parameters);
+            templateParameters.CopyFrom(parameters);
 
             using (var stream = new MemoryStream())
             {
-                Maps.Common.Utils.DataContractSerializer.Serialize(stream, templateClone, false);
+                Maps.Common.Utils.DataContractSerializer.Serialize(stream, templateParameters, false);
                 template.SerializedPluginParameters = Convert.ToBase64String(stream.ToArray());
             }
             return true;
@@ -558,13 +556,13 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         /// </summary>
         public PreviewTileLayerCreationParameters GetValidTileLayerCreationParameters(PreviewTileLayerCreationParameters parameters)
         {
-            Length valX = parameters.X;
-            Length valY = parameters.Y;
-            Angle valLayerRotation = parameters.LayerRotation;
+            Length x = parameters.X;
+            Length y = parameters.Y;
+            Angle layerRotation = parameters.LayerRotation;
 
-            Length valWidth = parameters.Width;
-            Length valHeight = parameters.Height;
-            Angle valStageRotation = parameters.StageRotation;
+            Length width = parameters.Width;
+            Length height = parameters.Height;
+            Angle stageRotation = parameters.StageRotation;
 
                 /* A tile set can have 3 kinds of rotations: None, StageRotation or ScanningRotation.
                  * When the template has not stage rotation then the X and Y location are compensated
@@ -574,31 +572,31 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             {
                 // With stage rotation unsupported, the stage angle is zeroed and its effect is
                 // moved into the X/Y position instead.
-                valStageRotation = Angle.FromDegrees(0);
+                stageRotation = Angle.FromDegrees(0);
 
                 // calculate a rotation matrix for the stage rotation value.
                 Position newPosition = CompensateLocationWithoutStageR(parameters.X, parameters.Y, parameters.StageRotation);
-                valX = (Length)newPosition.X;
-                valY = (Length)newPosition.Y;
+                x = (Length)newPosition.X;
+                y = (Length)newPosition.Y;
 
                 // If the template has Scanning rotation then the layer rotation is derived
                 // from the stage rotation (otherwise it must be 0).
                 if (IsScanRotationSupported)
                 {
                     // Both rotation flags are constant false here, so this branch is never taken.
-                    valLayerRotation = new Angle(parameters.LayerRotation.Degrees + parameters.StageRotation.Degrees, Angle.AngleUnit.Degrees);
+                    layerRotation = new Angle(parameters.LayerRotation.Degrees + parameters.StageRotation.Degrees, Angle.AngleUnit.Degrees);
                 }
                 else
                 {
-                    valLayerRotation = Angle.FromDegrees(0);
+                    layerRotation = Angle.FromDegrees(0);
                 }
             }
             else if (!IsScanRotationSupported)
             {
-                valLayerRotation = Angle.FromDegrees(0);
+                layerRotation = Angle.FromDegrees(0);
             }
 
-            return new PreviewTileLayerCreationParameters(valX, valY, valLayerRotation, valWidth, valHeight, valStageRotation);
+            return new PreviewTileLayerCreationParameters(x, y, layerRotation, width, height, stageRotation);
         }
 
         /// <summary>
@@ -613,19 +611,15 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             // Rotation works in micrometres; e.g. (100, 0) µm with 90° gives about (0, 100) µm.
             var position = new System.Windows.Point(x.Micrometers, y.Micrometers);
             System.Windows.Media.Matrix matrix = new System.Windows.Media.Matrix();
-            double rotation = stageRotation.Degrees;
-            
-            matrix.Rotate(rotation);
+            matrix.Rotate(stageRotation.Degrees);
             position = matrix.Transform(position);
             
-            Position newPosition = new Position(new Length(position.X, Length.LengthUnit.Micrometers),
+            return new Position(new Length(position.X, Length.LengthUnit.Micrometers),
                                    new Length(position.Y, Length.LengthUnit.Micrometers),
                                    Length.Empty,
                                    Angle.FromDegrees(0),
                                    Angle.Empty,
                                    Angle.Empty);
-
-            return newPosition;
         }
         #endregion
 
