@@ -454,18 +454,18 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             ShadingCorrectionChoice = ShadingCorrectionSaveChoice.RetainBackgroundLight;
         }
 
-        public void CopyFrom(Maps.Plugins.Interfaces.IAcquisitionParameters iAcquisitionParameters)
+        public void CopyFrom(Maps.Plugins.Interfaces.IAcquisitionParameters source)
         {
-            CopyFrom(iAcquisitionParameters, Maps.Plugins.Interfaces.AcquisitionParameterCopyOptions.Default);
+            CopyFrom(source, Maps.Plugins.Interfaces.AcquisitionParameterCopyOptions.Default);
         }
 
         /// <summary>
         /// Input that is not LaAcquisitionParameters, or is null, is silently ignored. Focus is
         /// skipped when the caller asks for it, and MeasurementShape is never copied.
         /// </summary>
-        public void CopyFrom(Maps.Plugins.Interfaces.IAcquisitionParameters iAcquisitionParameters, Maps.Plugins.Interfaces.AcquisitionParameterCopyOptions options)
+        public void CopyFrom(Maps.Plugins.Interfaces.IAcquisitionParameters source, Maps.Plugins.Interfaces.AcquisitionParameterCopyOptions options)
         {
-            var other = iAcquisitionParameters as LaAcquisitionParameters;
+            var other = source as LaAcquisitionParameters;
             if (other != null)
             {
                 ObjectiveMagnification = other.ObjectiveMagnification;
@@ -511,9 +511,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         /// The explicit interface call routes through the class overload. A foreign implementation
         /// becomes null and is ignored.
         /// </summary>
-        void Maps.Plugins.Interfaces.IAcquisitionParameters.CopyFrom(Maps.Plugins.Interfaces.IAcquisitionParameters iAcquisitionParameters, Maps.Plugins.Interfaces.AcquisitionParameterCopyOptions options)
+        void Maps.Plugins.Interfaces.IAcquisitionParameters.CopyFrom(Maps.Plugins.Interfaces.IAcquisitionParameters source, Maps.Plugins.Interfaces.AcquisitionParameterCopyOptions options)
         {
-            CopyFrom((iAcquisitionParameters as LaAcquisitionParameters), options);
+            CopyFrom(source, options);
         }
     }
 

@@ -47,9 +47,7 @@ using PointF=System.Drawing.PointF;
             {
                 // An existing job for the same layer is reused so one layer never has two
                 // scheduled jobs.
-                var foundJob = FindJob(tileLayer);
-                
-                var job = foundJob ?? new LaTileSetAcquistionJob(tileLayer,
+                var job = FindJob(tileLayer) ?? new LaTileSetAcquistionJob(tileLayer,
                                                                  tileLayerDataCache, laMicroscopeManager, tileLayerManager);
 
                 // Both found and new jobs are reset to scheduled with zero progress, so
