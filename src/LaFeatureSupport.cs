@@ -14,7 +14,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         private static readonly Version CustomButtonsSupportVersion = new Version(2, 5, 0, 15);
         private static readonly Version InfoBoardsSupportVersion = new Version(2, 5, 0, 33);
         private static readonly Version CryoSupportVersion = new Version(2, 5, 0, 15);
-        private static readonly Version TiltCorrectionSupported = new Version(2, 5, 0, 22);
+        private static readonly Version TiltCorrectionSupportVersion = new Version(2, 5, 0, 22);
         private static readonly Version PredefinedExperimentsVersion = new Version(2, 5, 0, 32);
         private static readonly Version ShadingCorrectionVersion = new Version(2, 5, 0, 21);
         private static readonly Version NavCamVersion = new Version(2, 6, 1, 0);
@@ -63,7 +63,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         public bool SupportsTiltCorrection
         {
-            get { return currentLaVersion >= TiltCorrectionSupported; }
+            get { return currentLaVersion >= TiltCorrectionSupportVersion; }
         }
 
         public bool PredefinedExperiments

@@ -370,7 +370,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 				}
 				
 				LaFiducialDefinition fiducialDefinition = 
-					new LaFiducialDefinition(fiducial, calibratedParameters.CreateCopy() as LaFiducialParameters);
+					new LaFiducialDefinition(fiducial, calibratedParameters.CreateCopy());
 				
 				// Remove before Add so a repeated fiducial replaces its entry instead of adding a
 				// duplicate key.

@@ -12,33 +12,33 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
     public abstract class LockWatcher
     {
         private readonly ILaServiceProxy proxy;
-        private IDisposable lockKey;
+        private IDisposable systemLock;
         protected abstract void EventRegistration(ILaServiceProxy proxy);
         protected abstract void EventUnRegistration(ILaServiceProxy proxy);
         public event EventHandler LockReleased;
 
-        protected LockWatcher(ILaServiceProxy proxy, IDisposable lockKey)
+        protected LockWatcher(ILaServiceProxy proxy, IDisposable systemLock)
         {
             this.proxy = proxy;
-            this.lockKey = lockKey;
+            this.systemLock = systemLock;
             // Registration runs from the base constructor, before the derived constructor body, so
             // overrides must use only the proxy argument and not derived fields.
             EventRegistration(proxy);
         }
 
         /// <summary>
-        /// Idempotent: after the first call lockKey is null, so repeated release events neither
+        /// Idempotent: after the first call systemLock is null, so repeated release events neither
         /// dispose twice nor raise LockReleased again.
         /// </summary>
         public void Release()
         {
-            if (lockKey != null)
+            if (systemLock != null)
             {
-                // Unregistering first stops further lock events from calling back in while the key
+                // Unregistering first stops further lock events from calling back in while the lock
                 // is disposed.
                 EventUnRegistration(proxy);
-                lockKey.Dispose();
-                lockKey = null;
+                systemLock.Dispose();
+                systemLock = null;
                 LockReleased?.Invoke(this, EventArgs.Empty);
             }
         }
@@ -50,11 +50,11 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         {
             // A fresh object is passed to Lock each time, so no two lock calls share the same
             // object.
-            var lockKey = systemLockService.Lock(new object());
-            return new AcquisitionLockWatcher(proxy, lockKey);
+            var systemLock = systemLockService.Lock(new object());
+            return new AcquisitionLockWatcher(proxy, systemLock);
         }
 
-        private AcquisitionLockWatcher(ILaServiceProxy proxy, IDisposable lockKey) : base(proxy, lockKey)
+        private AcquisitionLockWatcher(ILaServiceProxy proxy, IDisposable systemLock) : base(proxy, systemLock)
         {
         }
 
@@ -83,12 +83,12 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
     {
         public static MicroscopeLockWatcher Lock(ILaServiceProxy proxy, ISystemLockService systemLockService)
         {
-            var lockKey = systemLockService.Lock(new object());
-            return new MicroscopeLockWatcher(proxy, lockKey);
+            var systemLock = systemLockService.Lock(new object());
+            return new MicroscopeLockWatcher(proxy, systemLock);
         }
 
 
-        private MicroscopeLockWatcher(ILaServiceProxy proxy, IDisposable lockKey) : base(proxy, lockKey)
+        private MicroscopeLockWatcher(ILaServiceProxy proxy, IDisposable systemLock) : base(proxy, systemLock)
         {
         }
 

@@ -1,7 +1,6 @@
 using System;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services;
-using Rendario.Types;
 using Maps.Plugins.Adapters;
 
 namespace Rendario.Applications.Perseus.Plugin.LA.Manager.Import
@@ -63,11 +62,8 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager.Import
 
                 // For z-stacks, plane spacing and focus start go onto the layer itself, since the
                 // new format keeps them there.
-                Length spacing = parameters.Spacing;
-                tileLayer.PlaneSpacing = spacing;
-
-                Length firstPlaneDistance = (Length)parameters.FocusStart;
-                tileLayer.FirstPlaneDistance = firstPlaneDistance;
+                tileLayer.PlaneSpacing = parameters.Spacing;
+                tileLayer.FirstPlaneDistance = parameters.FocusStart;
             }
             #endregion
 
