@@ -131,9 +131,9 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 					this.Progress = (double)this.AcquiredImages / this.TotalImages;
 				}
 			}
-			catch (Exception e1)
+			catch (Exception ex)
 			{
-				Log.WriteException(e1.Message, "InternalError", "LaExperimentHandler", e1);
+				Log.WriteException(ex.Message, "InternalError", "LaExperimentHandler", ex);
 			}
 		}
 
@@ -172,7 +172,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 		
 		protected override int GetImageCountPerTile(Guid tileLayerGuid)
 		{
-			var tileLayer = this.tileLayers.First(tileLayer1 => tileLayer1.Guid.Equals(tileLayerGuid));
+			var tileLayer = this.tileLayers.First(layer => layer.Guid.Equals(tileLayerGuid));
 			// Images per tile position: channels x planes x time frames.
 			return (int)(tileLayer.ChannelDefinitions.Count * tileLayer.Planes * tileLayer.TimeFrames);
 		}

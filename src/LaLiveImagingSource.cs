@@ -203,32 +203,32 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             OnDefaultGammaChanged();
         }
 
-        private void sharedMem__ImageReceived(Image16BitDeviceData obj)
+        private void sharedMem__ImageReceived(Image16BitDeviceData frame)
         {
-            ImageReceived(obj);
+            ImageReceived(frame);
             // The acknowledgement is sent only after every NewFrameAvailable handler has returned.
             // It is sent even when handling failed, because ImageReceived logs and swallows its
             // exceptions, and not when the memory was closed meanwhile.
             sharedMem?.SendAcknowledge("OK");
         }
 
-        private unsafe void ImageReceived(Image16BitDeviceData obj)
+        private unsafe void ImageReceived(Image16BitDeviceData frame)
         {
             try
             {
                 // Kept for MoveWithinImage. Both stay zero until the first frame arrives, so a
                 // click before then is measured from the image origin.
-                imageWidth = obj.getWidth();
-                imageHeight = obj.getHeight();
+                imageWidth = frame.getWidth();
+                imageHeight = frame.getHeight();
                 var handler = NewFrameAvailable;
                 if (handler != null)
                 {
                     var newFrame = new NewFrameAvailableEventArgs
                     {
-                        PixelSize = new System.Drawing.Size(obj.getWidth(), obj.getHeight()),
-                        Buffer = new IntPtr(obj.getImageBuffer()),
-                        Stride = obj.getScanlineStride(),
-                        PixelDepth = 8 * obj.getPixelStride(),
+                        PixelSize = new System.Drawing.Size(frame.getWidth(), frame.getHeight()),
+                        Buffer = new IntPtr(frame.getImageBuffer()),
+                        Stride = frame.getScanlineStride(),
+                        PixelDepth = 8 * frame.getPixelStride(),
                         PixelRangeMax = laMicroscopeManager.CameraMaxIntensity
                     };
                     handler(this, newFrame);
@@ -423,7 +423,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             try
             {
                 // The current focus step is handed over boxed as an object.
-                laMicroscopeManager.StartAutofocus((object)focusStep);
+                laMicroscopeManager.StartAutofocus(focusStep);
             }
             catch (Exception ex)
             {

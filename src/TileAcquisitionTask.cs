@@ -107,7 +107,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             // same lock.
             using (lockKey)
             {
-                bool use_TiltCorrection = false;
+                bool tiltCorrectionEnabled = false;
                 ShadingCorrectionSaveChoice? shadingCorrection = null;
 
                 try
@@ -162,25 +162,25 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                     }
                     else if (parameters.FocusOption == LaFocusOption.Interpolated)
                     {
-                        int number = 0;
+                        int referencePointCount = 0;
                         if (parameters.WDInterpolationData != null)
                         {
                             if (parameters.WDInterpolationData.Point1Position.HasValue)
                             {
-                                number++;
+                                referencePointCount++;
                             }
                             if (parameters.WDInterpolationData.Point2Position.HasValue)
                             {
-                                number++;
+                                referencePointCount++;
                             }
                             if (parameters.WDInterpolationData.Point3Position.HasValue)
                             {
-                                number++;
+                                referencePointCount++;
                             }
                         }
                         // Interpolated focus needs all three reference points and tilt-correction
                         // support. Otherwise it fails before the stage moves.
-                        if (number < 3)
+                        if (referencePointCount < 3)
                         {
                             throw new Exception(
                                 "It is not possible to use interpolated focus: Insufficient number of reference points.");
@@ -192,7 +192,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                         }
                         laMicroscopeManager.CalibrateTilt(parameters.WDInterpolationData);
                         laMicroscopeManager.UseTiltCorrection(true);
-                        use_TiltCorrection = true;
+                        tiltCorrectionEnabled = true;
                     }
 
                     bool success = AcquireTiles(stagePositioning);
@@ -201,7 +201,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 }
                 finally
                 {
-                    if (use_TiltCorrection)
+                    if (tiltCorrectionEnabled)
                     {
                         laMicroscopeManager.UseTiltCorrection(false);
                     }
@@ -246,8 +246,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
             System.Windows.Point topLeftUm = LaMicroscopeManager.MapsToLa(topLeft);
             System.Windows.Point bottomRightUm = LaMicroscopeManager.MapsToLa(bottomRight);
-            bool success = AcquireTilesViaLa(topLeftUm, bottomRightUm, columns, rows, overlapX, overlapY);
-            return success;
+            return AcquireTilesViaLa(topLeftUm, bottomRightUm, columns, rows, overlapX, overlapY);
         }
 
         protected virtual bool AcquireTilesViaLa(System.Windows.Point topLeftUm, System.Windows.Point bottomRightUm, int columns, int rows, double overlapX, double overlapY)
@@ -378,9 +377,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 // this application's lock name. Only the completion handler sets finished, so
                 // every other wake-up returns false.
                 signal.WaitOne();
-                bool success = finished;
-
-                return success;
+                return finished;
             }
             finally
             {

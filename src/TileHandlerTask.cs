@@ -76,14 +76,14 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         /// </summary>
         protected virtual void OnAcquisitionCompleted()
         {
-            foreach (Guid key in tileRecs.Keys)
+            foreach (Guid tileLayerGuid in tileRecs.Keys)
             {
-                Dictionary<Point, TileRec> dict = tileRecs[key];
-                foreach (TileRec rec in dict.Values)
+                Dictionary<Point, TileRec> layerGroup = tileRecs[tileLayerGuid];
+                foreach (TileRec rec in layerGroup.Values)
                 {
                     if (!rec.IsFinished)
                     {
-                        OnTileFinish(key, rec.Row, rec.Column);
+                        OnTileFinish(tileLayerGuid, rec.Row, rec.Column);
                     }
                 }
             }

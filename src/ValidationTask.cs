@@ -48,7 +48,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
 
         public void Execute()
         {
-            List<Rendario.Applications.Perseus.La.Interfaces.ProtocolAcquisitionChannel> laAcquisitionStates = TileAcquisitionTask.CreateProtocolAcquisitionChannels(laMicroscopeManager, parameters.Channels);
+            List<Rendario.Applications.Perseus.La.Interfaces.ProtocolAcquisitionChannel> protocolAcquisitionChannels = TileAcquisitionTask.CreateProtocolAcquisitionChannels(laMicroscopeManager, parameters.Channels);
 
             La.Interfaces.ZStackInfo zStackInfo = TileAcquisitionTask.GetZStackInfo(laMicroscopeManager, parameters);
             // With no z-stack, a single plane at the current focus is sent; the 10 um step does
@@ -66,26 +66,26 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             var stagePositioning = new StagePositioning(tileLayer.Origin.ToPointLength(), tileLayer.Columns, tileLayer.Rows, tileLayer.TileHfw.ToRendarioType(), tileLayer.TileVfw.ToRendarioType(), tileLayer.HorizontalOverlap.ToRendarioPercentage(), tileLayer.VerticalOverlap.ToRendarioPercentage(), false, PointD.NULL, PointD.NULL, null);
             RectangleLength upperLeft = stagePositioning.GetTileArea_IgnoreScanRotation(0, 0);
 
-            // The casts assume at least one row and column; with zero, the index wraps round to
+            // The subtractions assume at least one row and column; with zero, the index wraps round to
             // uint.MaxValue.
-            RectangleLength lowerRight = stagePositioning.GetTileArea_IgnoreScanRotation((uint) tileLayer.Rows - 1, (uint) tileLayer.Columns - 1);
+            RectangleLength lowerRight = stagePositioning.GetTileArea_IgnoreScanRotation(tileLayer.Rows - 1, tileLayer.Columns - 1);
 
             Base.Types.Position ulPos = new Base.Types.Position(upperLeft.Left.ToBase(), upperLeft.Top.ToBase());
             // The lower-right point takes the tile's right edge and its top minus its height, so
             // the bottom edge.
             Base.Types.Position drPos = new Base.Types.Position(lowerRight.Right.ToBase(), lowerRight.Top.ToBase() - lowerRight.Height.ToBase());
 
-            System.Windows.Point p1 = LaMicroscopeManager.MapsToLa(ulPos);
-            System.Windows.Point p2 = LaMicroscopeManager.MapsToLa(drPos);
+            System.Windows.Point topLeftUm = LaMicroscopeManager.MapsToLa(ulPos);
+            System.Windows.Point bottomRightUm = LaMicroscopeManager.MapsToLa(drPos);
 
             double vOverlap = tileLayer.VerticalOverlap;
             double hOverlap = tileLayer.HorizontalOverlap;
-            int hFileCount = (int) tileLayer.Columns;
-            int vFileCount = (int) tileLayer.Rows;
+            int columns = (int) tileLayer.Columns;
+            int rows = (int) tileLayer.Rows;
 
             // The result arrives asynchronously from the microscope, linked to this call by
             // taskGuid.
-            laMicroscopeManager.MicroscopeProxy.Validate5DTileSetTiming(p1.X, p1.Y, p2.X, p2.Y, hFileCount, vFileCount, hOverlap, vOverlap, taskGuid, zStackInfo, laAcquisitionStates, parameters.TimeFrames, parameters.TimeIntervalMS);
+            laMicroscopeManager.MicroscopeProxy.Validate5DTileSetTiming(topLeftUm.X, topLeftUm.Y, bottomRightUm.X, bottomRightUm.Y, columns, rows, hOverlap, vOverlap, taskGuid, zStackInfo, protocolAcquisitionChannels, parameters.TimeFrames, parameters.TimeIntervalMS);
         }
 
         private void Cleanup()
