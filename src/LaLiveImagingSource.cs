@@ -107,7 +107,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
                 sharedMem.Open();
                 // The handler is attached only after Open succeeds. If Open throws, the object is
                 // kept but receives no frames.
-                sharedMem.ImageReceived += sharedMem__ImageReceived;
+                sharedMem.ImageReceived += sharedMem_ImageReceived;
             }
             catch (Exception ex)
             {
@@ -119,7 +119,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
         {
             try
             {
-                sharedMem.ImageReceived -= sharedMem__ImageReceived;
+                sharedMem.ImageReceived -= sharedMem_ImageReceived;
                 sharedMem.Close();
                 sharedMem.Dispose();
             }
@@ -203,7 +203,7 @@ namespace Rendario.Applications.Perseus.Plugin.LA.Manager
             OnDefaultGammaChanged();
         }
 
-        private void sharedMem__ImageReceived(Image16BitDeviceData frame)
+        private void sharedMem_ImageReceived(Image16BitDeviceData frame)
         {
             ImageReceived(frame);
             // The acknowledgement is sent only after every NewFrameAvailable handler has returned.
